@@ -1,0 +1,14 @@
+/*
+ * Sealed type implementing IRegistrationUserInfoClass that declares no members of its own.
+ */
+using Windows.Foundation.Metadata;
+namespace SAP.Logon.Core
+{
+    [Threading(ThreadingModel.Both)]
+    [Version(0x030E0000)]
+    [Activatable(0x030E0000)]
+    [MarshalingBehavior(MarshalingType.Agile)]
+    internal sealed class RegistrationUser : IRegistrationUserInfoClass
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace SAP.Logon.Core.Settings
+{
+    partial class ApplicationSettings2
+    {
+    }
+}
