@@ -48,6 +48,18 @@ namespace SAP.Usage
 
         private string model = Unknown;
 
+        [DataMember(Name = "Platform", Order = 1)]
+        public string Platform { get; private set; }
+
+        [DataMember(Name = "Version", Order = 2)]
+        public string SystemVersion { get; private set; }
+
+        [DataMember(Name = "Application", Order = 3)]
+        public string Application { get; private set; }
+
+        [DataMember(Name = "AppVersion", Order = 4)]
+        public string AppVersion { get; private set; }
+
         internal static IAsyncOperation<DeviceInfo2> CreateDeviceInfoAsync(string appId, string appVersion)
         {
             // Wraps the task so Windows Runtime callers receive an IAsyncOperation.

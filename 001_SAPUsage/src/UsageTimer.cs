@@ -13,7 +13,7 @@ namespace SAP.Usage
 	[MarshalingBehavior(MarshalingType.Agile)]
 	[Threading(ThreadingModel.Both)]
 	[Version(51249152u)]
-	internal sealed partial class UsageTimer : ITimerClass
+	public sealed partial class UsageTimer : ITimerClass
 	{
         private Guid uId = Guid.Empty;
 
@@ -22,6 +22,12 @@ namespace SAP.Usage
             get { return uId; }
             internal set { uId = value; }
         }
+
+        public String Key { get; internal set; }
+
+        public long Start { get; internal set; }
+
+        public double Duration { get; internal set; }
 
         internal UsageTimer()
         {

@@ -39,7 +39,7 @@ namespace SAP.Usage
     [Threading(ThreadingModel.Both)]
     [Version(51249152u)]
     [Static(typeof(IUsageStatic), 51249152u)]
-    internal sealed class UsageTracker : IUsageClass
+    public sealed class UsageTracker : IUsageClass
     {
         /// <summary>
         /// Backing field for the lazily created single instance; the constructor is private, so
