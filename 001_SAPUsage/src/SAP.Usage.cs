@@ -14,7 +14,6 @@ using System.Net.NetworkInformation;
 using System.IO.IsolatedStorage;
 using SAP.Supportability;
 using SAP.Supportability.Logging;
-using SAP.Supportability.ODataTrace;
 using SAP.SecureStore;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
@@ -36,7 +35,7 @@ namespace SAP.Usage
 	[global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
 	[global::Windows.Foundation.Metadata.Version(0x30e0000)]
 	[global::Windows.Foundation.Metadata.ActivatableAttribute(0x30e0000)]
-	internal sealed class UsageInfoData : IUsageInfoClass
+	public sealed class UsageInfoData : IUsageInfoClass
 	{
 		public UsageInfoData()
 		{
@@ -210,11 +209,13 @@ namespace SAP.Usage
 	[global::Windows.Foundation.Metadata.Version(0x30e0000)]
 	public sealed class DeviceInfo : IDeviceInfoClass, global::Windows.Foundation.IStringable
 	{
- 		public sealed override extern bool Equals([In] object obj);
-    
- 		public sealed override extern int GetHashCode();
+		private readonly DeviceInfo2 deviceInfo = UsageTracker.Instance.DeviceInformation;
 
-		extern string global::Windows.Foundation.IStringable.ToString();
+ 		public sealed override bool Equals([In] object obj) { DeviceInfo other = obj as DeviceInfo; return deviceInfo.Equals(other == null ? obj : other.deviceInfo); }
+    
+ 		public sealed override int GetHashCode() { return deviceInfo.GetHashCode(); }
+
+		string global::Windows.Foundation.IStringable.ToString() { return deviceInfo.ToString(); }
 	}
 
 	/// <summary>
@@ -296,6 +297,18 @@ namespace SAP.Usage
 		global::Windows.Foundation.IAsyncAction UploadReportAsync();
 	}
 
+	[global::Windows.Foundation.Metadata.ExclusiveTo(typeof(UsageReachability))]
+	[global::Windows.Foundation.Metadata.Version(0x30e0000)]
+	internal interface IUsageReachabilityClass
+	{
+	}
+
+	[global::Windows.Foundation.Metadata.ExclusiveTo(typeof(UsageInfo))]
+	[global::Windows.Foundation.Metadata.Version(0x30e0000)]
+	internal interface IUsageInfoClass
+	{
+	}
+
 	/// <summary>
 	/// Static member of UsageReachability. It reports NetworkStatus, whose numbering matches the
 	/// internal ReachabilityStatus.
@@ -339,11 +352,13 @@ namespace SAP.Usage
 	[global::Windows.Foundation.Metadata.Version(0x30e0000)]
 	public sealed class Timer : ITimerClass, global::Windows.Foundation.IStringable
 	{
-		public extern Timer([In] string key);
-		public extern Timer([In] string keyName, [In] global::System.DateTimeOffset startTime);
-		public extern void StartTimer();
-		public extern void StopTimer();
-		extern string global::Windows.Foundation.IStringable.ToString();
+		private readonly UsageTimer timer;
+
+		public Timer([In] string key) { timer = new UsageTimer(key); }
+		public Timer([In] string keyName, [In] global::System.DateTimeOffset startTime) { timer = new UsageTimer(keyName, startTime); }
+		public void StartTimer() { timer.StartTimer(); }
+		public void StopTimer() { timer.StopTimer(); }
+		string global::Windows.Foundation.IStringable.ToString() { return timer.ToString(); }
 	}
 
 	/// <summary>
@@ -356,20 +371,20 @@ namespace SAP.Usage
 	[global::Windows.Foundation.Metadata.Version(0x30e0000)]
 	public sealed class Usage : IUsageClass, global::Windows.Foundation.IStringable
 	{
-		public static extern global::SAP.Usage.Usage Instance { get; }
+		public static global::SAP.Usage.Usage Instance { get; } = new Usage();
 
-		public extern global::Windows.Foundation.IAsyncAction ApplicationWillEnterBackgroundAsync();
-		public extern void ApplicationWillEnterForeground();
-		public extern global::Windows.Foundation.IAsyncOperation<global::System.Boolean> CheckExistenceAsync();
-		public extern global::Windows.Foundation.IAsyncAction DestroyAsync();
-		public extern global::Windows.Foundation.IAsyncOperation<global::System.String> GetReportsAsync();
+		public global::Windows.Foundation.IAsyncAction ApplicationWillEnterBackgroundAsync() { return UsageTracker.Instance.ApplicationWillEnterBackgroundAsync(); }
+		public void ApplicationWillEnterForeground() { UsageTracker.Instance.ApplicationWillEnterForeground(); }
+		public global::Windows.Foundation.IAsyncOperation<global::System.Boolean> CheckExistenceAsync() { return UsageTracker.Instance.CheckExistenceAsync(); }
+		public global::Windows.Foundation.IAsyncAction DestroyAsync() { return UsageTracker.Instance.DestroyAsync(); }
+		public global::Windows.Foundation.IAsyncOperation<global::System.String> GetReportsAsync() { return UsageTracker.Instance.GetReportsAsync(); }
 		/// <summary>
 		/// Matches SetTimeFor3GUpload in IUsageClass, taking the period in days.
 		/// </summary>
-		public extern void SetTimeFor3GUpload([In] uint timeFor3GUploadInDays);
-		public extern void TimeStart([In] string key);
-		public extern global::Windows.Foundation.IAsyncAction UploadReportAsync();
-		extern string global::Windows.Foundation.IStringable.ToString();
+		public void SetTimeFor3GUpload([In] uint timeFor3GUploadInDays) { UsageTracker.Instance.SetTimeFor3GUpload(timeFor3GUploadInDays); }
+		public void TimeStart([In] string key) { UsageTracker.Instance.TimeStart(key); }
+		public global::Windows.Foundation.IAsyncAction UploadReportAsync() { return UsageTracker.Instance.UploadReportAsync(); }
+		string global::Windows.Foundation.IStringable.ToString() { return UsageTracker.Instance.ToString(); }
 	}
 
 	/// <summary>
@@ -383,9 +398,9 @@ namespace SAP.Usage
 	[global::Windows.Foundation.Metadata.Version(0x30e0000)]
 	public sealed class UsageReachability : IUsageReachabilityClass, global::Windows.Foundation.IStringable
 	{
-		public extern UsageReachability();
-		public static extern NetworkStatus CurrentReachabilityStatus { get; }
-		extern string global::Windows.Foundation.IStringable.ToString();
+		public UsageReachability() { }
+		public static NetworkStatus CurrentReachabilityStatus { get { return (NetworkStatus)ReachabilityStatusReader.CurrentReachabilityStatus; } }
+		string global::Windows.Foundation.IStringable.ToString() { return ToString(); }
 	}
 
 	/// <summary>
@@ -400,8 +415,8 @@ namespace SAP.Usage
 	[global::Windows.Foundation.Metadata.Version(0x30e0000)]
 	public sealed class UsageInfo : IUsageInfoClass, global::Windows.Foundation.IStringable
 	{
-		public extern UsageInfo();
-		extern string global::Windows.Foundation.IStringable.ToString();
+		public UsageInfo() { }
+		string global::Windows.Foundation.IStringable.ToString() { return ToString(); }
 	}
 	#endregion
 }

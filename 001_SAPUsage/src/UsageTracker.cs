@@ -203,7 +203,8 @@ namespace SAP.Usage
                 }
                 else
                 {
-                    timers.Remove(timer.UId.ToString());
+                    // A timer made with its public constructor may come before any stored timer.
+                    timers?.Remove(timer.UId.ToString());
                 }
             }
         }
@@ -416,15 +417,15 @@ namespace SAP.Usage
                     await UsageFileWriter.CreateNewReportAsync();
                     UsageFileWriter.CurrentReport.DeviceInformation = currentDeviceInfo;
                 }
+                // Set only after every step succeeded; any exception above leaves the tracker
+                // uninitialized. It comes before the upload, which reads the device information.
+                this.IsInitialized = true;
                 //Start task for background uploading. If there is a new report in the folder from the last run
                 //it can be uploaded later
                 InternalBackgroundUploadAsync();
                 // The upload task above is started without awaiting, so initialization continues
                 // while it runs.
                 Utilities.LogInfo("Usage has been initialized.");
-                // Set only after every step succeeded; any exception above leaves the tracker
-                // uninitialized.
-                this.IsInitialized = true;
             }
             finally
             {

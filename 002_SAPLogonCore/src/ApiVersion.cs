@@ -4,7 +4,7 @@
 namespace SAP.Logon.Core
 {
     [global::Windows.Foundation.Metadata.Version(51249152u)]
-    internal enum ApiVersion
+    public enum ApiVersion
     {
         Default = 0,
         V1 = 1,

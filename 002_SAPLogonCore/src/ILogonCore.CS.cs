@@ -25,28 +25,8 @@ using HttpClient = SAP.Net.Http.HttpClient;
 
 namespace SAP.Logon.Core
 {
-    internal sealed partial class LogonCore2 : INotifyPropertyChanged, IDisposable, ILogonCoreClass
+    public sealed partial class LogonCore2 : INotifyPropertyChanged, IDisposable, ILogonCoreClass
     {
-        /// <summary>
-        /// Packs the client, generator, token source and a new completion source into a
-        /// DispatchState and queues its StartRequest on the dispatcher at normal priority. The
-        /// response comes back only through the completion source, so this method finishes only
-        /// once that source is set.
-        /// </summary>
-        private static async Task<HttpResponseMessage> SendRequestAsync(CancellationTokenSource tokenSource, Func<HttpRequestMessage> registrationRequestGenerator, HttpClient client)
-        {
-            DispatchState dispatchState = new DispatchState();
-            dispatchState.client = client;
-            dispatchState.registrationRequestGenerator = registrationRequestGenerator;
-            dispatchState.tokenSource = tokenSource;
-            dispatchState.completionSource = new TaskCompletionSource<HttpResponseMessage>();
-            await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(
-                CoreDispatcherPriority.Normal, dispatchState.StartRequest);
-            // Awaiting RunAsync only covers the dispatch itself, so this second await is what
-            // yields the response or rethrows a failure stored in the completion source.
-            return await dispatchState.completionSource.Task;
-        }
-
         /// <summary>
         /// A new filter is built on every call. The certificate is added last, once the proxy, UI
         /// and cache settings are in place.

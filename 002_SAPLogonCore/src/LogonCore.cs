@@ -72,6 +72,34 @@ namespace SAP.Logon.Core
     /// Windows.Foundation.HResult. This differs from the settings exception, whose inner error is
     /// an Exception object. All three members are getters only.
     /// </summary>
+    internal interface ICertificateDataClass
+    {
+    }
+
+    internal interface IDestroyTypesClass
+    {
+    }
+
+    internal interface ILogonContextClass
+    {
+    }
+
+    internal interface INetworkingParametersClass
+    {
+    }
+
+    internal interface IRegistrationContextClass
+    {
+    }
+
+    internal interface IRegistrationUserInfoClass
+    {
+    }
+
+    internal interface IUserInfoClass
+    {
+    }
+
     [global::Windows.Foundation.Metadata.Guid(1930381326u, 47890, 23937, 123, 132, 173, 201, 0, 110, 122, 214)]
     [global::Windows.Foundation.Metadata.Version(51249152u)]
     public interface ILogonCoreException
@@ -287,6 +315,31 @@ namespace SAP.Logon.Core
         /// through the interface only.
         /// </summary>
         extern string global::Windows.Foundation.IStringable.ToString();
+    }
+}
+namespace SAP.Logon.Core.Settings
+{
+    internal interface IApplicationSettingsClass
+    {
+    }
+
+    internal interface IDeviceInfoClass
+    {
+    }
+
+    internal interface IFeatureVectorPolicyClass
+    {
+    }
+
+    internal interface IFeatureVectorPolicyFactory
+    {
+    }
+
+    public interface IUsageSettings
+    {
+        uint? Usage3GUploadTime { get; }
+        bool? ShouldCollectClientUsageReports { get; }
+        bool? IsAppSpecificClientUsageKeysEnabled { get; }
     }
 }
 #pragma warning restore 108

@@ -28,7 +28,7 @@ using Windows.Web.Http.Filters;
 
 namespace SAP.Logon.Core
 {
-    sealed partial class LogonCore2 : INotifyPropertyChanged, IDisposable, ILogonCoreClass
+    public sealed partial class LogonCore2 : INotifyPropertyChanged, IDisposable, ILogonCoreClass
     {
         /// <summary>
         /// For internal use. Returns a list of users registered in the service. 
@@ -181,22 +181,6 @@ namespace SAP.Logon.Core
              });
         }
 
-        private async Task SaveDeviceUserAsync(UserInfo multiUserInfo)
-        {
-            // The record is stored under its DeviceUserId, the same name that IsUserRegistered and
-            // GetUserFromDataNameAsync look up; multiUserDataVault must already be open.
-            var serializableObj = (IDataVaultSerializable)multiUserInfo;
-            byte[] serializedData;
-
-            using (System.IO.MemoryStream mstream = new System.IO.MemoryStream())
-            {
-                serializableObj.Serialize(mstream);
-                serializedData = mstream.ToArray();
-            }
-
-            await multiUserDataVault.SetValueAsync(multiUserInfo.DeviceUserId, serializedData);
-        }
-
         private string CreateUserId()
         {
             // Null in single-user mode, where DeriveDataVaultId ignores the user id; otherwise a
@@ -322,62 +306,6 @@ namespace SAP.Logon.Core
             user.FriendlyName = displayName;
 
             await SaveDeviceUserAsync(user);
-        }
-
-        /// <summary>
-        /// Order matters: the old vault is unlocked with the passcode first, so a missing vault or
-        /// an exception other than an integrity error stops the migration before MultiUserMode or
-        /// the registry change. Only after that are the index vault and the migrated record written
-        /// and the registry updated.
-        /// </summary>
-        private async Task MigrateSingleRegistrationAsync(string deviceUserId, string passcode, string storeId)
-        {
-            // keep manifest required by showing the login page again
-            var currentAppInfo = await AppRegistryService.GetRegistrationAsync(ApplicationId);
-            var originManifest = currentAppInfo.LogonCoreV1Config;
-            // A missing single-user vault throws DataVaultNotFoundException, ending the migration
-            // before any state changes.
-            var migratedAppInfo = DataVault.Exists(storeId) ? await DataVault.Create(storeId) : null;
-
-            if (migratedAppInfo == null)
-                throw new DataVaultNotFoundException("DataVault not found.");
-
-            try
-            {
-                await migratedAppInfo.RefreshAndUnlock(passcode);
-            }
-            catch (DataVaultIntegrityException)
-            {
-                // the datavault was already deleted, migration successfully finished
-            }
-            finally
-            {
-                // Runs in finally, so the old vault is released whether or not the unlock throws.
-                await Task.Run(() => { migratedAppInfo.Dispose(); });
-            }
-
-            // create multiUser datavault if it doesn't exist already
-            MultiUserMode = true;
-            // For storeId "app" this opens "app.LogonCore2.0", the same name
-            // GetMultiUserDataStoreWithApplicationIdAsync opens.
-            multiUserDataVault = await DataVault.Create(storeId + "." + "LogonCore2.0");
-
-            // The friendly name, registration time and version-1 manifest are copied from the
-            // registry entry, so the migrated user keeps them.
-            var multiUserInfo = new UserInfo()
-            {
-                DeviceUserId = deviceUserId,
-                FriendlyName = currentAppInfo.FriendlyName,
-                TimeRegistered = currentAppInfo.TimeRegistered,
-                LogonCoreV1Config = originManifest
-            };
-
-            // migrate single user registration information
-            await SaveDeviceUserAsync(multiUserInfo);
-
-            // update user id in registry
-            await AppRegistryService.RegisterAppWithManifestAsync(originManifest, ApplicationId);
-            await AppRegistryService.SetUserIdAsync(ApplicationId, deviceUserId);
         }
 
         private async Task InternalUnregisterAsync(string deviceUserId)

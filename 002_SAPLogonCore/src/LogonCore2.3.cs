@@ -18,7 +18,7 @@ using Windows.Web.Http;
 
 namespace SAP.Logon.Core
 {
-    internal sealed partial class LogonCore2 : ILogonCoreClass
+    public sealed partial class LogonCore2 : ILogonCoreClass
     {
         public async static Task<LogonCore2> InitializeAsync(string applicationId, bool multiUserMode)
         {

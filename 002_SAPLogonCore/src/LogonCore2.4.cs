@@ -22,7 +22,7 @@ using HttpClient = SAP.Net.Http.HttpClient;
 
 namespace SAP.Logon.Core
 {
-    internal sealed partial class LogonCore2
+    public sealed partial class LogonCore2
     {
         #region Private methods
 

@@ -25,13 +25,14 @@ namespace SAP.Logon.Core
 
     using SAP.Net.Http;
     using SAP.SecureStore;
+    using SAP.Logon.Core.Util;
     using SAP.Supportability;
     using SAP.Supportability.Logging;
     using Windows.ApplicationModel.Core;
     using Windows.UI.Core;
     using Windows.UI.Xaml.Controls;
 
-    internal sealed partial class LogonCore2 : INotifyPropertyChanged, IDisposable, ILogonCoreClass
+    public sealed partial class LogonCore2 : INotifyPropertyChanged, IDisposable, ILogonCoreClass
     {
         #region Methods
 
@@ -157,13 +158,13 @@ namespace SAP.Logon.Core
         {
             // GetOrCreate makes the token table exist. InvocationList is null when no handler is
             // attached, and then no event is raised and nothing is awaited.
-            if (EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref this.registrationDestroyedTokens).InvocationList != null)
+            if (EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref this.registrationDestroyedTokens).InvocationList != null)
             {
-                var eventArgs = new RegistrationDestroyedEventArgs2(LogonErrorReason.Delete) { DeviceUserId = deviceUserId };
-                var invocationList = EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref this.registrationDestroyedTokens).InvocationList.GetInvocationList();
+                var eventArgs = new RegistrationDestroyedEventArgs(LogonErrorReason.Delete) { DeviceUserId = deviceUserId };
+                var invocationList = EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref this.registrationDestroyedTokens).InvocationList.GetInvocationList();
                 // Handlers are called one at a time so that an exception in one is logged and the
                 // remaining handlers still run.
-                foreach (EventHandler<RegistrationDestroyedEventArgs2> targetOneTime in invocationList)
+                foreach (EventHandler<RegistrationDestroyedEventArgs> targetOneTime in invocationList)
                 {
                     try
                     {

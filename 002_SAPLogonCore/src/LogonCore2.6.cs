@@ -22,7 +22,7 @@ using SAP.SecureStore;
 
 namespace SAP.Logon.Core
 {
-    sealed partial class LogonCore2 : ILogonCoreClass, INotifyPropertyChanged, IDisposable
+    public sealed partial class LogonCore2 : ILogonCoreClass, INotifyPropertyChanged, IDisposable
     {
         private async Task ClearAuthenticationCacheAsync()
         {
@@ -104,11 +104,11 @@ namespace SAP.Logon.Core
                         this.dataVault = null;
 
                         // The event is raised only when at least one handler is registered.
-                        if (EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref this.registrationDestroyedTokens).InvocationList != null)
+                        if (EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref this.registrationDestroyedTokens).InvocationList != null)
                         {
-                            RegistrationDestroyedEventArgs2 eventArgs = new RegistrationDestroyedEventArgs2(LogonErrorReason.TooManyRetries);
+                            RegistrationDestroyedEventArgs eventArgs = new RegistrationDestroyedEventArgs(LogonErrorReason.TooManyRetries);
 
-                            EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref this.registrationDestroyedTokens).InvocationList(this, eventArgs);
+                            EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref this.registrationDestroyedTokens).InvocationList(this, eventArgs);
 
                             // We need to wait until we get a response to the above.....
                             await Task.Run(() =>

@@ -12,7 +12,7 @@ namespace SAP.Logon.Core
 
     using global::SAP.SecureStore;
 
-    internal sealed partial class LogonCore2 : global::System.ComponentModel.INotifyPropertyChanged, IDisposable, ILogonCoreClass
+    public sealed partial class LogonCore2 : global::System.ComponentModel.INotifyPropertyChanged, IDisposable, ILogonCoreClass
     {
         #region Methods
         /// <summary>
@@ -55,7 +55,7 @@ namespace SAP.Logon.Core
         /// <param name="newPassword">new password</param>
         /// <param name="shouldValidate">whether need to send request to check the password validity.</param>
         /// <returns>An asynchronous task to change passcode. Use 'await' to get the operation status.</returns>
-        private async Task ChangeBackendPasswordAsync(string newPassword, bool shouldValidate)
+        private async Task InternalChangeBackendPasswordAsync(string newPassword, bool shouldValidate)
         {
             if (this.dataVault == null)
             {
@@ -144,58 +144,6 @@ namespace SAP.Logon.Core
                         }
                     }
                 }
-            }
-
-            return status;
-        }
-
-        /// <summary>
-        /// Sends a GET request over socket connection to the ping provider, based on the user credential.
-        /// </summary>
-        /// <param name="socket">Socket used to send the request.</param>
-        /// <param name="uri">Uri to send GET request too.</param>
-        /// <param name="protLevel">Protection level used for https connections.</param>
-        /// <param name="appCid">Application connection id.</param>
-        /// <param name="b64UserPass">Base64 encoded user and password.</param>
-        /// <returns>0 if operation fails to complete otherwise HTTP status code which should never reach this point,as either a 200 or 401 is expected, for which the corresponding status code are returned.</returns>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope", Justification = "Unable to dispose since StreamSocket to be used outside of this method.")]
-        private async Task<int> SendRequest(StreamSocket socket, Uri uri, SocketProtectionLevel protLevel, string appCid, string b64UserPass)
-        {
-            var status = 0;
-
-            if (uri.Scheme == "https")
-            {
-                await socket.ConnectAsync(new HostName(uri.Host), Convert.ToString(uri.Port), protLevel);
-            }
-            else
-            {
-                await socket.ConnectAsync(new HostName(uri.Host), Convert.ToString(uri.Port));
-            }
-
-            var r = "GET " + uri + " HTTP/1.1" +
-                  "\nHost: " + uri.Host + ":" + uri.Port +
-                  "\nX-SMP-APPCID: " + appCid +
-                  "\nX-SUP-APPCID: " + appCid +
-                  "\nAuthorization: Basic " + b64UserPass +
-                  "\n\n" +
-                  "\n";
-
-            await socket.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(r.ToCharArray()).AsBuffer());
-
-            var buf = new byte[32768];
-            var ibuf = buf.AsBuffer();
-
-            await socket.InputStream.ReadAsync(ibuf, (uint)buf.Length, InputStreamOptions.Partial);
-
-            var resp = Encoding.UTF8.GetString(buf, 0, buf.Length);
-
-            if (resp.StartsWith("HTTP/1.1 401") || resp.StartsWith("HTTP/2.0 401"))
-            {
-                status = 401;
-            }
-            else if (resp.StartsWith("HTTP/1.1 200") || resp.StartsWith("HTTP/2.0 200"))
-            {
-                status = 200;
             }
 
             return status;

@@ -13,16 +13,13 @@ using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Windows.Storage.Pickers;
-using Windows.Graphics.Imaging;
-using Windows.UI.Xaml.Media.Imaging;
 using Windows.Foundation;
 using System.Threading.Tasks;
 using SAP.SecureStore;
 
 namespace SAP.Logon.Core
 {
-    internal sealed partial class LogonCore2 : System.ComponentModel.INotifyPropertyChanged, System.IDisposable, SAP.Logon.Core.ILogonCoreClass
+    public sealed partial class LogonCore2 : System.ComponentModel.INotifyPropertyChanged, System.IDisposable, SAP.Logon.Core.ILogonCoreClass
     {
         /// <summary>
         /// Retrieves the Devices´ Users network or local settings

@@ -71,7 +71,7 @@ namespace SAP.Logon.Core
         /// <summary>
         /// Raised when the registration has been destroyed.
         /// </summary>
-        public event EventHandler<RegistrationDestroyedEventArgs2> RegistrationDestroyed
+        public event EventHandler<RegistrationDestroyedEventArgs> RegistrationDestroyed
         {
             // Handlers are kept in an EventRegistrationTokenTable so the event can be exposed
             // across the Windows Runtime boundary; adding returns the token that identifies the
@@ -81,7 +81,7 @@ namespace SAP.Logon.Core
                 // GetOrCreateEventRegistrationTokenTable creates the table in
                 // registrationDestroyedTokens on first use, so the field can stay null until a
                 // handler is added or the event is raised.
-                return EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs2>>
+                return EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs>>
                     .GetOrCreateEventRegistrationTokenTable(ref registrationDestroyedTokens)
                     .AddEventHandler(value);
             }
@@ -89,7 +89,7 @@ namespace SAP.Logon.Core
             {
                 // Removal goes through the same lazily created table and looks the handler up by
                 // delegate.
-                EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs2>>
+                EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs>>
                     .GetOrCreateEventRegistrationTokenTable(ref registrationDestroyedTokens)
                     .RemoveEventHandler(value);
             }
@@ -116,7 +116,7 @@ namespace SAP.Logon.Core
             /// Token table behind RegistrationDestroyed; RaiseRegistrationDestroyEventAsync reads
             /// its invocation list.
             /// </summary>
-            private EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs2>> registrationDestroyedTokens;
+            private EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs>> registrationDestroyedTokens;
 
 
             private EventRegistrationTokenTable<EventHandler<UserLoggedOutEventArgs>> lastDeviceUserTokens;
@@ -231,66 +231,6 @@ namespace SAP.Logon.Core
             await logonCore.CreateDataStoreWithApplicationIdAsync(applicationId, multiUserMode);
 
             return logonCore;
-        }
-
-        private async Task CreateDataStoreWithApplicationIdAsync(string applicationId, bool multiUserMode)
-        {
-            // Null and "" are both rejected before any store is touched.
-            if (string.IsNullOrEmpty(applicationId))
-            {
-                throw new ArgumentException("ApplicationId should not be null or empty.");
-            }
-            // In multi-user mode the store is opened under applicationId plus the suffix, and
-            // RollbackToSingleUserMode then writes keyMultiUser = false and disposes it, so
-            // dataVault is null when initialization returns.
-            if (multiUserMode)
-            {
-                storeId = applicationId + "." + MULTI_USER_SIGNAL_SUFFIX;
-                await GetSingleUserDataStoreWithApplicationIdAsync(storeId);
-                await RollbackToSingleUserMode();
-            }
-            else
-            {
-                await GetSingleUserDataStoreWithApplicationIdAsync(applicationId);
-            }
-            // Assigned only after the store step succeeds, because the local-settings helpers hash
-            // ApplicationId to build their keys.
-            ApplicationId = applicationId;
-        }
-
-        /// <summary>
-        /// No-op when there is no vault; otherwise it writes the flag, disposes the vault through
-        /// the using block and drops the field.
-        /// </summary>
-        private async Task RollbackToSingleUserMode()
-        {
-            if (dataVault != null)
-            {
-                using (DataVault d = dataVault)
-                {
-                    await d.SetValueAsync(keyMultiUser, false);
-                    dataVault = null;
-                }
-            }
-        }
-
-        /// <summary>
-        /// Opens the store with predefined-password settings and turns a reported creation failure
-        /// into a LogonCoreException.
-        /// </summary>
-        private async Task GetSingleUserDataStoreWithApplicationIdAsync(string storeId)
-        {
-            dataVault = await DataVault.GetStoreAsync(storeId,
-                (DataVaultSettings s) => s.SetApplicationDomainPredefinedPasswordBased(), false);
-
-            // GetStoreAsync reports a failed creation through AdditionalErrorInformation instead
-            // of throwing, so the check is needed to stop a broken store from being used; the
-            // inner exception carries the store id.
-            if (dataVault.AdditionalErrorInformation == DataVaultGetStoreAdditionalErrorInformation.CreationFailed)
-            {
-                var inner = new System.Exception(string.Format("Secure store instance for Application ID {0} could not be created.", storeId));
-                throw new LogonCoreException(LogonErrorCode.DataVaultNotAvailable, "Secure Store not Avaiable", inner);
-            }
         }
 
         /// <summary>
@@ -590,89 +530,6 @@ namespace SAP.Logon.Core
         }
         #endregion
 
-        /// <summary>
-        /// Sends one request and returns the first response of any HTTP status together with the
-        /// version used. Only the closed-connection COMException is retried, up to three times per
-        /// URL. When the caller passed UNKNOWN, one more round is made with V1_0, so at most six
-        /// sends happen before ErrorDuringRegistration.
-        /// </summary>
-        internal async Task<ResponseWithRegistrationServiceVersion> SendRequestWithRegistrationServiceVersionAsync(ApiVersion registrationServiceVersionCurrent,
-            RegistrationContext2 registrationContext, HttpClient client, Func<string, ApiVersion, Uri> uriCreator, Func<Uri, HttpRequestMessage> requestCreator)
-        {
-            // Makes sure the V1_0 fallback round happens only once.
-            bool changedRedirectHandler = false;
-            ApiVersion registrationServiceVersionCurrentTemp = registrationServiceVersionCurrent;
-            while (true)
-            {
-                Uri url = null;
-                try
-                {
-                    // uriCreator throws ArgumentException for hosts it cannot build a URI from;
-                    // that is reported as InvalidHost.
-                    url = uriCreator(registrationContext.ServerHost, registrationServiceVersionCurrentTemp);
-                }
-                catch (ArgumentException e)
-                {
-                    throw new LogonCoreException(LogonErrorCode.InvalidHost, "Host is not valid.", e);
-                }
-                const int maxTries = 3;
-                for (int i = 0; i < maxTries; ++i)
-                { // retry for closed sockets
-                    try
-                    {
-                        // requestCreator is called again on each attempt, so a new request message
-                        // is built for every send.
-                        return new ResponseWithRegistrationServiceVersion(await client.SendRequestAsync(requestCreator(url)), registrationServiceVersionCurrentTemp);
-                    }
-                    catch (COMException e)
-                    {
-                        logger.debug("Send request failed: {0} - {1}", e.Message, e.StackTrace);
-                        // The constant exceeds int.MaxValue, so unchecked is needed to compare it
-                        // with the signed HResult.
-                        if (e.HResult != unchecked((int)0x80072745))
-                        { // "peer closed connection without"
-                            throw new LogonCoreException(LogonErrorCode.ErrorDuringRegistration,
-                                "Error during registration from path " + url.AbsolutePath, e);
-                        }
-                    }
-                }
-                // one more try only for second time if 404 is thrown to avoid endless loop if something else goes wrong
-                if (!changedRedirectHandler && registrationServiceVersionCurrent == ApiVersion.UNKNOWN)
-                { // V1_0 is maybe deployed
-                    // Reached only after three closed-connection failures in the first round with
-                    // UNKNOWN; the loop then rebuilds the URL for V1_0.
-                    changedRedirectHandler = true;
-                    registrationServiceVersionCurrentTemp = ApiVersion.V1_0;
-                }
-                else
-                { // was wrong which version do be used or was already set by user
-                    // Thrown when the version was set by the caller or the V1_0 round has already
-                    // been used.
-                    throw new LogonCoreException(LogonErrorCode.ErrorDuringRegistration,
-                        "Error during registration from path " + url.AbsolutePath + ". Maybe wrong used registration service version?");
-                }
-            }
-        }
-
-        /// <summary>
-        /// For UNKNOWN, probes the MyInfo URI through the retry helper and keeps only the version
-        /// that answered: UNKNOWN if the first round got a response, V1_0 if the fallback round
-        /// did.
-        /// </summary>
-        private async Task<ApiVersion> GetRegistrationServiceVersionFromServerAsync(RegistrationContext2 registrationContext, HttpClient client, CancellationTokenSource tokenSource)
-        {
-            if (registrationContext.RegistrationServiceVersion == ApiVersion.UNKNOWN)
-            { // need auto detection
-                ResponseWithRegistrationServiceVersion responseOrNull = await SendRequestWithRegistrationServiceVersionAsync(ApiVersion.UNKNOWN, registrationContext, client,
-                    (host, usedVersion) => registrationContext.GetMyInfoUri(host, ApplicationId), r => registrationContext.CreateMyInfoRequestMessage(r));
-                return responseOrNull.UsedRegistrationServiceVersion;
-            }
-            else
-            { // no auto detection
-                return registrationContext.RegistrationServiceVersion;
-            }
-        }
-
         private void AddCredentials(RegistrationContext2 registrationContext, HttpBaseProtocolFilter handler, SAP.Net.Http.HttpClient client)
         {
             // Blank or whitespace user names leave both client and handler without credentials.
@@ -765,31 +622,6 @@ namespace SAP.Logon.Core
                     throw new LogonCoreException(LogonErrorCode.Unauthorized, "SAML request not handled.");
                 }
             }
-        }
-
-        /// <summary>
-        /// Builds the platform filter: reads take the most recent data and nothing is written to
-        /// the cache, the client certificate is rebuilt from the provider's raw bytes, and the
-        /// server credential comes from the provider.
-        /// </summary>
-        private async Task<HttpBaseProtocolFilter> CreateHandlerAsync(CertificateProviderHelper provider)
-        {
-            HttpBaseProtocolFilter handler = new HttpBaseProtocolFilter();
-
-            handler.CacheControl.ReadBehavior = HttpCacheReadBehavior.MostRecent;
-            handler.CacheControl.WriteBehavior = HttpCacheWriteBehavior.NoCache;
-            handler.AllowUI = false;
-
-            var store = provider.Certificate;
-            handler.ClientCertificate = store != null ? new Certificate(store.Data) : null;
-
-            // AllowUI is first set false and then follows the secure store's UserInterfaceMode;
-            // the credential request below uses this value to decide whether it may prompt.
-            handler.AllowUI = SAP.SecureStore.SecureStore.UserInterfaceMode == UserInterfaceMode.Allowed;
-#pragma warning disable 618
-            handler.ServerCredential = await provider.ServerCredentialAsync(handler.AllowUI);
-#pragma warning restore 618
-            return handler;
         }
 
         private async Task ParseApplicationSettingsAsync(HttpResponseMessage response, string domain, ApiVersion usedRegistrationServiceVersion)
@@ -1006,57 +838,6 @@ namespace SAP.Logon.Core
             DeleteLocalSettings(deviceUserId);
             // Runs last and removes stored credentials after all user-specific data is gone.
             await ClearAuthenticationCacheAsync();
-        }
-
-        /// <summary>
-        /// Does nothing when no handler is attached; otherwise it loads the registered user for
-        /// deviceUserId into the vault and passes it to the handlers.
-        /// </summary>
-        private async Task RaiseRegistrationDestroyEventAsync(string deviceUserId = null)
-        {
-            EventHandler<RegistrationDestroyedEventArgs2> handler = EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs2>>
-                .GetOrCreateEventRegistrationTokenTable(ref registrationDestroyedTokens)
-                .InvocationList;
-            if (handler != null)
-
-            {
-                await this.dataVault.GetRegisteredUserAsync(deviceUserId);
-
-                RegistrationDestroyedEventArgs2 registrationDestroyedEventArgs = new RegistrationDestroyedEventArgs2(this.dataVault.RegisteredUser);
-
-                handler(this, registrationDestroyedEventArgs);
-            }
-        }
-
-        private async Task CleanUpStateAsync(string deviceUserId = null)
-        {
-            // The timeout is reset to the vault's default before the vault may be locked below.
-            await dataVault.SetLockTimeoutAsync(dataVault.LockTimeoutDefault);
-
-            // In-memory state is cleared only in single-user mode or when the removed user is the
-            // current device user; removing another user leaves the current session intact.
-            if (deviceUserId == null || deviceUserId == this.deviceUser.DeviceUserId)
-            {
-                deviceUser = null;
-                LogonContext = null;
-                applicationSettings = null;
-                dataVault.Lock();
-            }
-        }
-
-        /// <summary>
-        /// Removes every credential that RetrieveAll returns from the PasswordVault, whoever stored
-        /// it; there is no await, so the task completes synchronously.
-        /// </summary>
-        private static async Task ClearAuthenticationCacheAsync()
-        {
-            PasswordVault vault = new PasswordVault();
-
-            var credList = vault.RetrieveAll();
-            foreach (var cred in credList)
-            {
-                vault.Remove(cred);
-            }
         }
 
         private void DeleteCookies(string deviceUserId = null)

@@ -55,5 +55,8 @@ namespace SAP.Logon.Core
         /// A migration needs to be performed on SAP Logon Core before it can be used.
         /// </summary>
         MultiUserMigrationNeeded,
+        WrongPassword,
+        RegistrationFailed,
+        ErrorDuringRegistration,
     }
 }

@@ -1,5 +1,5 @@
 /*
- * Lists logon failure reasons with fixed numbers 0 to 11.
+ * Lists logon failure reasons with fixed numbers 0 to 14.
  */
 namespace SAP.Logon.Core
 {
@@ -22,5 +22,8 @@ namespace SAP.Logon.Core
         Unknown = 9,
         InvalidDeviceUserId = 10,
         MultiUserMigrationNeeded = 11,
+        WrongPassword = 12,
+        RegistrationFailed = 13,
+        ErrorDuringRegistration = 14,
     }
 }

@@ -11,7 +11,7 @@ namespace SAP.Logon.Core
     [Threading(ThreadingModel.Both)]
     [Version(0x030E0000)]
     [MarshalingBehavior(MarshalingType.Agile)]
-    internal sealed partial class NetworkSettings : INetworkingParametersClass
+    public sealed partial class NetworkSettings : INetworkingParametersClass
     {
         private string samlFinishEndpointSuffix;
         private string samlFinishEndpointParameter;

@@ -1,6 +1,6 @@
 /*
  * Bindable registration context that exposes the two communicator id strings as static getters,
- * each forwarding to RegistrationContextCommunicatorId; PropertyChanged lets data binding observe
+ * each forwarding to RegistrationContext2; PropertyChanged lets data binding observe
  * it.
  */
 using System.ComponentModel;
@@ -24,9 +24,9 @@ namespace SAP.Logon.Core
         /// </summary>
         public static string CommunicatorIdGatewayOnly
         {
-            // Reads RegistrationContextCommunicatorId.GatewayOnly on each call, so both names give
+            // Reads RegistrationContext2.CommunicatorIdGatewayOnly on each call, so both names give
             // the same string.
-            get { return SAP.Logon.Core.RegistrationContextCommunicatorId.GatewayOnly; }
+            get { return SAP.Logon.Core.RegistrationContext2.CommunicatorIdGatewayOnly; }
         }
 
         /// <summary>
@@ -34,8 +34,8 @@ namespace SAP.Logon.Core
         /// </summary>
         public static string CommunicatorIdRest
         {
-            // Forwards in the same way, to the Rest value.
-            get { return SAP.Logon.Core.RegistrationContextCommunicatorId.Rest; }
+            // Forwards in the same way, to CommunicatorIdRest.
+            get { return SAP.Logon.Core.RegistrationContext2.CommunicatorIdRest; }
         }
     }
 }

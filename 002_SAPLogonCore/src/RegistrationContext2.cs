@@ -27,7 +27,7 @@ namespace SAP.Logon.Core
     [DataContract]
     [MarshalingBehavior(MarshalingType.Agile)]
     [Static(typeof(IRegistrationContextStatic), 0x030E0000)]
-    internal sealed class RegistrationContext2 : INotifyPropertyChanged, IRegistrationContextClass
+    public sealed class RegistrationContext2 : INotifyPropertyChanged, IRegistrationContextClass
     {
         private RegistrationUser deviceUser;
 

@@ -40,6 +40,16 @@ namespace SAP.Logon.Core
             this.CompleteEvent.SetResult(true);
         }
 
+        public string DestroyType { get; }
+
+        public string DeviceUserId { get; set; }
+
+        internal TaskCompletionSource<bool> CompleteEvent { get; }
+
+        public void Dispose()
+        {
+        }
+
         /// <summary>
         /// Wait for the event to complete for synchronous cases.
         /// </summary>

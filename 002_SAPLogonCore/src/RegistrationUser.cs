@@ -8,7 +8,7 @@ namespace SAP.Logon.Core
     [Version(0x030E0000)]
     [Activatable(0x030E0000)]
     [MarshalingBehavior(MarshalingType.Agile)]
-    internal sealed class RegistrationUser : IRegistrationUserInfoClass
+    public sealed class RegistrationUser : IRegistrationUserInfoClass
     {
     }
 }

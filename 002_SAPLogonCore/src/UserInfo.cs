@@ -15,7 +15,7 @@ namespace SAP.Logon.Core
     [Activatable(0x030E0000)]
     [DataContract]
     [MarshalingBehavior(MarshalingType.Agile)]
-    internal sealed class UserInfo : IUserInfoClass
+    public sealed class UserInfo : IUserInfoClass
     {
         internal string Serialize()
         {

@@ -146,3 +146,32 @@ namespace Windows.System.Profile
         public string DeviceFamily => "Windows.Desktop";
     }
 }
+
+namespace Windows.ApplicationModel.Resources
+{
+    // Strings of a resource map, read from "<map>.resw" beside the program (the data elements of
+    // the resource file format: name and value).
+    public sealed class ResourceLoader
+    {
+        private readonly global::System.Xml.Linq.XDocument document;
+
+        private ResourceLoader(string name)
+        {
+            document = global::System.Xml.Linq.XDocument.Load(global::System.IO.Path.Combine(AppContext.BaseDirectory, name + ".resw"));
+        }
+
+        public static ResourceLoader GetForViewIndependentUse(string name) => new ResourceLoader(name);
+
+        public string GetString(string resource)
+        {
+            foreach (var data in document.Root.Elements("data"))
+            {
+                if ((string)data.Attribute("name") == resource)
+                {
+                    return (string)data.Element("value");
+                }
+            }
+            return string.Empty;
+        }
+    }
+}

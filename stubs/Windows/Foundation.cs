@@ -119,8 +119,11 @@ namespace Windows.Foundation.Metadata
         public OverloadAttribute(string method) { }
     }
 
-    [AttributeUsage(AttributeTargets.All)]
-    public sealed class DefaultOverloadAttribute : Attribute
+    public enum DeprecationType { Deprecate, Remove }
+
+    [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
+    public sealed class DeprecatedAttribute : Attribute
     {
+        public DeprecatedAttribute(string message, DeprecationType type, uint version) { }
     }
 }

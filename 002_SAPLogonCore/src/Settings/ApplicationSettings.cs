@@ -1,10 +1,10 @@
 /*
  * Exposes the known application setting names as static getters, each returning the matching
- * member of ApplicationSettingsKeys, so code can look up IReadOnlyProperty entries in this
+ * Key member of ApplicationSettings2, so code can look up IReadOnlyProperty entries in this
  * read-only dictionary without spelling out the strings. Classes in a Windows Runtime component
  * cannot have public fields, which is why the names are properties rather than constants.
- * DownloadSettingsAsync refreshes the settings through the shared
- * ApplicationSettingsProvider.Instance and returns the work as an IAsyncAction. A typical sequence
+ * It reads and downloads through the ApplicationSettings2 it wraps, and DownloadSettingsAsync
+ * returns the work as an IAsyncAction. A typical sequence
  * is to download, then read a setting by key and cast its Value to the type noted for that key.
  */
 using System;
@@ -23,6 +23,29 @@ namespace SAP.Logon.Core.Settings
     /// </summary>
     public sealed partial class ApplicationSettings : IReadOnlyDictionary<string, IReadOnlyProperty>
     {
+        private readonly ApplicationSettings2 settings;
+
+        internal ApplicationSettings(ApplicationSettings2 settings)
+        {
+            this.settings = settings;
+        }
+
+        public IReadOnlyProperty this[string key] => this.settings[key];
+
+        public IEnumerable<string> Keys => this.settings.Keys;
+
+        public IEnumerable<IReadOnlyProperty> Values => this.settings.Values;
+
+        public int Count => this.settings.Count;
+
+        public bool ContainsKey(string key) => this.settings.ContainsKey(key);
+
+        public bool TryGetValue(string key, out IReadOnlyProperty value) => this.settings.TryGetValue(key, out value);
+
+        public IEnumerator<KeyValuePair<string, IReadOnlyProperty>> GetEnumerator() => this.settings.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => this.GetEnumerator();
+
         /// <summary>
         /// Gets application setting key for push enabled on Android GCM (boolean).
         /// </summary>
@@ -30,7 +53,7 @@ namespace SAP.Logon.Core.Settings
         {
             // Evaluated on every read rather than cached; use it with the indexer or TryGetValue
             // and cast the property's Value to bool.
-            get { return ApplicationSettingsKeys.AndroidGcmPushEnabled; }
+            get { return ApplicationSettings2.KeyAndroidGcmPushEnabled; }
         }
 
         /// <summary>
@@ -40,7 +63,7 @@ namespace SAP.Logon.Core.Settings
         {
             // Cast Value to string; check IsNullable on the returned property to learn whether a
             // null Value is allowed.
-            get { return ApplicationSettingsKeys.AndroidGcmRegistrationId; }
+            get { return ApplicationSettings2.KeyAndroidGcmRegistrationId; }
         }
 
         /// <summary>
@@ -50,7 +73,7 @@ namespace SAP.Logon.Core.Settings
         {
             // Like every key here it is only a lookup name; the value itself comes from the
             // settings held by this dictionary.
-            get { return ApplicationSettingsKeys.AndroidGcmSenderId; }
+            get { return ApplicationSettings2.KeyAndroidGcmSenderId; }
         }
 
         /// <summary>
@@ -59,7 +82,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyApnsDeviceToken
         {
             // The token arrives as a string Value, so cast it after checking TypeName if in doubt.
-            get { return ApplicationSettingsKeys.ApnsDeviceToken; }
+            get { return ApplicationSettings2.KeyApnsDeviceToken; }
         }
 
         /// <summary>
@@ -69,7 +92,7 @@ namespace SAP.Logon.Core.Settings
         {
             // The member is named ApnsPushEnable, not ApnsPushEnabled as the GCM key is; use the
             // name as it stands.
-            get { return ApplicationSettingsKeys.ApnsPushEnable; }
+            get { return ApplicationSettings2.KeyApnsPushEnable; }
         }
 
         /// <summary>
@@ -79,7 +102,7 @@ namespace SAP.Logon.Core.Settings
         {
             // Lookup name for the connection id string; this class reads the value and never
             // assigns it.
-            get { return ApplicationSettingsKeys.ApplicationConnectionId; }
+            get { return ApplicationSettings2.KeyApplicationConnectionId; }
         }
 
         /// <summary>
@@ -88,7 +111,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyApplicationVersion
         {
             // Its Value is a string, so versions compare as text unless parsed first.
-            get { return ApplicationSettingsKeys.ApplicationVersion; }
+            get { return ApplicationSettings2.KeyApplicationVersion; }
         }
 
         /// <summary>
@@ -98,7 +121,7 @@ namespace SAP.Logon.Core.Settings
         {
             // The port is stored as a string, not an int, so parse it before using it as a port
             // number.
-            get { return ApplicationSettingsKeys.BlackberryBESListenerPort; }
+            get { return ApplicationSettings2.KeyBlackberryBESListenerPort; }
         }
 
         /// <summary>
@@ -107,7 +130,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyBlackberryDevicePin
         {
             // The PIN arrives as a string Value.
-            get { return ApplicationSettingsKeys.BlackberryDevicePin; }
+            get { return ApplicationSettings2.KeyBlackberryDevicePin; }
         }
 
         /// <summary>
@@ -116,7 +139,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyBlackberryListenerType
         {
             // The Value is a string rather than an enum, so compare it as text.
-            get { return ApplicationSettingsKeys.BlackberryListenerType; }
+            get { return ApplicationSettings2.KeyBlackberryListenerType; }
         }
 
         /// <summary>
@@ -125,7 +148,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyBlackberryPushAppID
         {
             // Cast the Value to string; this getter applies no conversion of its own.
-            get { return ApplicationSettingsKeys.BlackberryPushAppID; }
+            get { return ApplicationSettings2.KeyBlackberryPushAppID; }
         }
 
         /// <summary>
@@ -134,7 +157,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyBlackberryPushBaseURL
         {
             // The base URL arrives as a string; build a Uri from it before making requests.
-            get { return ApplicationSettingsKeys.BlackberryPushBaseURL; }
+            get { return ApplicationSettings2.KeyBlackberryPushBaseURL; }
         }
 
         /// <summary>
@@ -144,7 +167,7 @@ namespace SAP.Logon.Core.Settings
         {
             // One of several push switches, one per push service: GCM, APNS, Blackberry, MPNS and
             // WNS.
-            get { return ApplicationSettingsKeys.BlackberryPushEnabled; }
+            get { return ApplicationSettings2.KeyBlackberryPushEnabled; }
         }
 
         /// <summary>
@@ -153,7 +176,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyBlackberryPushListenerPort
         {
             // Like the BES listener port, this port is a string that needs parsing to an integer.
-            get { return ApplicationSettingsKeys.BlackberryPushListenerPort; }
+            get { return ApplicationSettings2.KeyBlackberryPushListenerPort; }
         }
 
         /// <summary>
@@ -162,7 +185,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyCapabilityName
         {
             // Pairs with KeyCapabilityValue, which holds the optional value for this capability.
-            get { return ApplicationSettingsKeys.CapabilityName; }
+            get { return ApplicationSettings2.KeyCapabilityName; }
         }
 
         /// <summary>
@@ -172,7 +195,7 @@ namespace SAP.Logon.Core.Settings
         {
             // Because the value is optional, a missing entry or null Value is a normal case when
             // reading it.
-            get { return ApplicationSettingsKeys.CapabilityValue; }
+            get { return ApplicationSettings2.KeyCapabilityValue; }
         }
 
         /// <summary>
@@ -181,7 +204,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyCategory
         {
             // Read as a string Value.
-            get { return ApplicationSettingsKeys.Category; }
+            get { return ApplicationSettings2.KeyCategory; }
         }
 
         /// <summary>
@@ -191,7 +214,7 @@ namespace SAP.Logon.Core.Settings
         {
             // Related usage keys are KeyEnableAppSpecificClientUsageKeys and
             // KeyMaxConnectionWaitTimeForClientUsage.
-            get { return ApplicationSettingsKeys.CollectClientUsageReports; }
+            get { return ApplicationSettings2.KeyCollectClientUsageReports; }
         }
 
         /// <summary>
@@ -201,7 +224,7 @@ namespace SAP.Logon.Core.Settings
         {
             // No value type is given for this key, so inspect TypeName on the returned property
             // before casting.
-            get { return ApplicationSettingsKeys.ConnectionLogLevel; }
+            get { return ApplicationSettings2.KeyConnectionLogLevel; }
         }
 
         /// <summary>
@@ -210,7 +233,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyCreatedAt
         {
             // The only key here documented as DateTime; cast Value to DateTime.
-            get { return ApplicationSettingsKeys.CreatedAt; }
+            get { return ApplicationSettings2.KeyCreatedAt; }
         }
 
         /// <summary>
@@ -219,7 +242,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyCustomCustom1
         {
             // Custom slots 1 to 4 hold XML; ToXml on the returned property gives its XML form.
-            get { return ApplicationSettingsKeys.CustomCustom1; }
+            get { return ApplicationSettings2.KeyCustomCustom1; }
         }
 
         /// <summary>
@@ -228,7 +251,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyCustomCustom2
         {
             // Same handling as KeyCustomCustom1.
-            get { return ApplicationSettingsKeys.CustomCustom2; }
+            get { return ApplicationSettings2.KeyCustomCustom2; }
         }
 
         /// <summary>
@@ -237,7 +260,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyCustomCustom3
         {
             // Same handling as KeyCustomCustom1.
-            get { return ApplicationSettingsKeys.CustomCustom3; }
+            get { return ApplicationSettings2.KeyCustomCustom3; }
         }
 
         /// <summary>
@@ -246,7 +269,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyCustomCustom4
         {
             // Last of the four custom XML slots; same handling as KeyCustomCustom1.
-            get { return ApplicationSettingsKeys.CustomCustom4; }
+            get { return ApplicationSettings2.KeyCustomCustom4; }
         }
 
         /// <summary>
@@ -255,7 +278,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyCustomizationBundleId
         {
             // String Value; cast it directly.
-            get { return ApplicationSettingsKeys.CustomizationBundleId; }
+            get { return ApplicationSettings2.KeyCustomizationBundleId; }
         }
 
         /// <summary>
@@ -264,7 +287,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyDeviceIMSI
         {
             // String Value, so leading zeros in the identifier are kept.
-            get { return ApplicationSettingsKeys.DeviceIMSI; }
+            get { return ApplicationSettings2.KeyDeviceIMSI; }
         }
 
         /// <summary>
@@ -273,7 +296,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyDeviceModel
         {
             // Make and model come together in one string Value.
-            get { return ApplicationSettingsKeys.DeviceModel; }
+            get { return ApplicationSettings2.KeyDeviceModel; }
         }
 
         /// <summary>
@@ -283,7 +306,7 @@ namespace SAP.Logon.Core.Settings
         {
             // E.164 numbers start with a plus sign and a country code and hold at most 15 digits,
             // so keep the Value as a string.
-            get { return ApplicationSettingsKeys.DevicePhoneNumber; }
+            get { return ApplicationSettings2.KeyDevicePhoneNumber; }
         }
 
         /// <summary>
@@ -292,7 +315,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyDeviceSubType
         {
             // Refines KeyDeviceType; both hold strings.
-            get { return ApplicationSettingsKeys.DeviceSubType; }
+            get { return ApplicationSettings2.KeyDeviceSubType; }
         }
 
         /// <summary>
@@ -301,7 +324,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyDeviceType
         {
             // Coarser than KeyDeviceSubType; KeyFormFactor is a separate key.
-            get { return ApplicationSettingsKeys.DeviceType; }
+            get { return ApplicationSettings2.KeyDeviceType; }
         }
 
         /// <summary>
@@ -310,7 +333,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyE2ETraceLevel
         {
             // No type is given for the trace level, so check TypeName before casting Value.
-            get { return ApplicationSettingsKeys.E2ETraceLevel; }
+            get { return ApplicationSettings2.KeyE2ETraceLevel; }
         }
 
         /// <summary>
@@ -319,7 +342,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyEmail
         {
             // String Value; cast it directly.
-            get { return ApplicationSettingsKeys.Email; }
+            get { return ApplicationSettings2.KeyEmail; }
         }
 
         /// <summary>
@@ -328,7 +351,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyEnableAppSpecificClientUsageKeys
         {
             // Boolean flag; cast Value to bool.
-            get { return ApplicationSettingsKeys.EnableAppSpecificClientUsageKeys; }
+            get { return ApplicationSettings2.KeyEnableAppSpecificClientUsageKeys; }
         }
 
         /// <summary>
@@ -338,7 +361,7 @@ namespace SAP.Logon.Core.Settings
         {
             // Store the string as received, since an HTTP entity tag is compared exactly, quotes
             // included.
-            get { return ApplicationSettingsKeys.ETag; }
+            get { return ApplicationSettings2.KeyETag; }
         }
 
         /// <summary>
@@ -347,7 +370,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyFeatureVectorPolicyAllEnabled
         {
             // Boolean switch for the whole feature vector policy.
-            get { return ApplicationSettingsKeys.FeatureVectorPolicyAllEnabled; }
+            get { return ApplicationSettings2.KeyFeatureVectorPolicyAllEnabled; }
         }
 
         /// <summary>
@@ -356,7 +379,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyFormFactor
         {
             // No value type is documented, so check TypeName before reading Value.
-            get { return ApplicationSettingsKeys.FormFactor; }
+            get { return ApplicationSettings2.KeyFormFactor; }
         }
 
         /// <summary>
@@ -365,7 +388,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyInAppMessaging
         {
             // One boolean governs several features at once, not messaging alone.
-            get { return ApplicationSettingsKeys.InAppMessaging; }
+            get { return ApplicationSettings2.KeyInAppMessaging; }
         }
 
         /// <summary>
@@ -374,7 +397,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyLastKnownLocation
         {
             // No documented type; inspect TypeName before reading Value.
-            get { return ApplicationSettingsKeys.LastKnownLocation; }
+            get { return ApplicationSettings2.KeyLastKnownLocation; }
         }
 
         /// <summary>
@@ -383,7 +406,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyLogEntryExpiry
         {
             // Cast Value to int; the unit is not stated by the key.
-            get { return ApplicationSettingsKeys.LogEntryExpiry; }
+            get { return ApplicationSettings2.KeyLogEntryExpiry; }
         }
 
         /// <summary>
@@ -392,7 +415,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyMaxConnectionWaitTimeForClientUsage
         {
             // Cast Value to int.
-            get { return ApplicationSettingsKeys.MaxConnectionWaitTimeForClientUsage; }
+            get { return ApplicationSettings2.KeyMaxConnectionWaitTimeForClientUsage; }
         }
 
         /// <summary>
@@ -401,7 +424,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyMpnsChannelURI
         {
             // The channel URI is a string; build a Uri before use.
-            get { return ApplicationSettingsKeys.MpnsChannelURI; }
+            get { return ApplicationSettings2.KeyMpnsChannelURI; }
         }
 
         /// <summary>
@@ -410,7 +433,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyMpnsPushEnable
         {
             // Spelled PushEnable, like the APNS and WNS switches.
-            get { return ApplicationSettingsKeys.MpnsPushEnable; }
+            get { return ApplicationSettings2.KeyMpnsPushEnable; }
         }
 
         /// <summary>
@@ -420,7 +443,7 @@ namespace SAP.Logon.Core.Settings
         {
             // Documented as a string, unlike the other password policy keys, which are int or
             // bool.
-            get { return ApplicationSettingsKeys.PasswordPolicyDefaultPasswordAllowed; }
+            get { return ApplicationSettings2.KeyPasswordPolicyDefaultPasswordAllowed; }
         }
 
         /// <summary>
@@ -429,7 +452,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPasswordPolicyDigitRequired
         {
             // An int rather than a bool, so read it with a cast to int.
-            get { return ApplicationSettingsKeys.PasswordPolicyDigitRequired; }
+            get { return ApplicationSettings2.KeyPasswordPolicyDigitRequired; }
         }
 
         /// <summary>
@@ -438,7 +461,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPasswordPolicyEnabled
         {
             // The only bool among the password policy keys.
-            get { return ApplicationSettingsKeys.PasswordPolicyEnabled; }
+            get { return ApplicationSettings2.KeyPasswordPolicyEnabled; }
         }
 
         /// <summary>
@@ -447,7 +470,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPasswordPolicyExpiresInNDays
         {
             // An int day count; cast Value to int before adding it to a date.
-            get { return ApplicationSettingsKeys.PasswordPolicyExpiresInNDays; }
+            get { return ApplicationSettings2.KeyPasswordPolicyExpiresInNDays; }
         }
 
         /// <summary>
@@ -457,7 +480,7 @@ namespace SAP.Logon.Core.Settings
         {
             // The unit is not given by the key, so confirm it before converting the int to a
             // TimeSpan.
-            get { return ApplicationSettingsKeys.PasswordPolicyLockTimeout; }
+            get { return ApplicationSettings2.KeyPasswordPolicyLockTimeout; }
         }
 
         /// <summary>
@@ -466,7 +489,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPasswordPolicyLowerRequired
         {
             // An int, like the upper-case, digit and special-character rules.
-            get { return ApplicationSettingsKeys.PasswordPolicyLowerRequired; }
+            get { return ApplicationSettings2.KeyPasswordPolicyLowerRequired; }
         }
 
         /// <summary>
@@ -475,7 +498,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPasswordPolicyMinLength
         {
             // An int minimum; compare it with the password's Length.
-            get { return ApplicationSettingsKeys.PasswordPolicyMinLength; }
+            get { return ApplicationSettings2.KeyPasswordPolicyMinLength; }
         }
 
         /// <summary>
@@ -484,7 +507,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPasswordPolicyMinUniqueChars
         {
             // An int count of distinct characters; a password like aab has two.
-            get { return ApplicationSettingsKeys.PasswordPolicyMinUniqueChars; }
+            get { return ApplicationSettings2.KeyPasswordPolicyMinUniqueChars; }
         }
 
         /// <summary>
@@ -493,7 +516,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPasswordPolicyRetryLimit
         {
             // Cast Value to int.
-            get { return ApplicationSettingsKeys.PasswordPolicyRetryLimit; }
+            get { return ApplicationSettings2.KeyPasswordPolicyRetryLimit; }
         }
 
         /// <summary>
@@ -502,7 +525,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPasswordPolicySpecialRequired
         {
             // An int, like KeyPasswordPolicyDigitRequired.
-            get { return ApplicationSettingsKeys.PasswordPolicySpecialRequired; }
+            get { return ApplicationSettings2.KeyPasswordPolicySpecialRequired; }
         }
 
         /// <summary>
@@ -511,7 +534,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPasswordPolicyUpperRequired
         {
             // Last of the password policy keys; int Value.
-            get { return ApplicationSettingsKeys.PasswordPolicyUpperRequired; }
+            get { return ApplicationSettings2.KeyPasswordPolicyUpperRequired; }
         }
 
         /// <summary>
@@ -521,7 +544,7 @@ namespace SAP.Logon.Core.Settings
         {
             // A distinct key from KeyProxyPushEndpoint even though both are described alike; the
             // two getters return different ApplicationSettingsKeys members.
-            get { return ApplicationSettingsKeys.ProxyApplicationEndpoint; }
+            get { return ApplicationSettings2.KeyProxyApplicationEndpoint; }
         }
 
         /// <summary>
@@ -531,7 +554,7 @@ namespace SAP.Logon.Core.Settings
         {
             // Counterpart of KeyProxyApplicationEndpoint; the absolute URL comes in a string
             // Value.
-            get { return ApplicationSettingsKeys.ProxyPushEndpoint; }
+            get { return ApplicationSettings2.KeyProxyPushEndpoint; }
         }
 
         /// <summary>
@@ -540,7 +563,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPublishedToMobilePlace
         {
             // Boolean flag; cast Value to bool.
-            get { return ApplicationSettingsKeys.PublishedToMobilePlace; }
+            get { return ApplicationSettings2.KeyPublishedToMobilePlace; }
         }
 
         /// <summary>
@@ -549,7 +572,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyPushGroup
         {
             // The string Value holds a function name.
-            get { return ApplicationSettingsKeys.PushGroup; }
+            get { return ApplicationSettings2.KeyPushGroup; }
         }
 
         /// <summary>
@@ -558,7 +581,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyTimeZone
         {
             // The offset is kept as a string; parse it before doing time arithmetic.
-            get { return ApplicationSettingsKeys.TimeZone; }
+            get { return ApplicationSettings2.KeyTimeZone; }
         }
 
         /// <summary>
@@ -567,7 +590,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyUploadLogs
         {
             // Related to KeyLogEntryExpiry, which limits how long logs stay on the device.
-            get { return ApplicationSettingsKeys.UploadLogs; }
+            get { return ApplicationSettings2.KeyUploadLogs; }
         }
 
         /// <summary>
@@ -578,7 +601,7 @@ namespace SAP.Logon.Core.Settings
         {
             // A locale such as en_US uses an underscore, not the hyphen of .NET culture names such
             // as en-US.
-            get { return ApplicationSettingsKeys.UserLocale; }
+            get { return ApplicationSettings2.KeyUserLocale; }
         }
 
         /// <summary>
@@ -587,7 +610,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyUserName
         {
             // String Value; cast it directly.
-            get { return ApplicationSettingsKeys.UserName; }
+            get { return ApplicationSettings2.KeyUserName; }
         }
 
         /// <summary>
@@ -596,7 +619,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyWnsChannelURI
         {
             // The channel URI is a string; build a Uri from it before use.
-            get { return ApplicationSettingsKeys.WnsChannelURI; }
+            get { return ApplicationSettings2.KeyWnsChannelURI; }
         }
 
         /// <summary>
@@ -605,7 +628,7 @@ namespace SAP.Logon.Core.Settings
         public static string KeyWnsPushEnable
         {
             // Last of the push-service switches; cast Value to bool.
-            get { return ApplicationSettingsKeys.WnsPushEnable; }
+            get { return ApplicationSettings2.KeyWnsPushEnable; }
         }
 
         /// <summary>
@@ -614,12 +637,9 @@ namespace SAP.Logon.Core.Settings
         /// <returns>Action that represents the asynchronous operation.</returns>
         public IAsyncAction DownloadSettingsAsync()
         {
-            // AsyncInfo.Run turns the Task-returning provider call into an IAsyncAction, the form
-            // a Windows Runtime component must use for public async methods. The work goes through
-            // the shared ApplicationSettingsProvider.Instance, not through this object's entries,
-            // and an exception from the provider shows up when the caller awaits the returned
-            // action.
-            return AsyncInfo.Run(async cancellationToken => await ApplicationSettingsProvider.Instance.DownloadSettingsAsync());
+            // The download goes through the settings this object reads, and an exception from it
+            // shows up when the caller awaits the returned action.
+            return this.settings.DownloadSettingsAsync();
         }
     }
 }

@@ -43,7 +43,7 @@ namespace SAP.Logon.Core.Settings
     /// <summary>
     ///     Class for managing application settings of a mobile business application.
     /// </summary>
-    internal sealed partial class ApplicationSettings2 : IReadOnlyDictionary<string, IReadOnlyProperty>, IApplicationSettingsClass
+    public sealed partial class ApplicationSettings2 : IReadOnlyDictionary<string, IReadOnlyProperty>, IApplicationSettingsClass
     {
         /// <summary>
         /// Name of the entity set whose entity type describes the settings payload; the parsing

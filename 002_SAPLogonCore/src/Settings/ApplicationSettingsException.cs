@@ -57,6 +57,8 @@ namespace SAP.Logon.Core.Settings
         /// </summary>
         public SettingsErrorKind Type { get; internal set; }
 
+        ApplicationSettingsExceptionType IApplicationSettingsException.Type => (ApplicationSettingsExceptionType)this.Type;
+
         /// <summary>
         /// Inner exception thrown. Any CLR type is acceptable.
         /// </summary>

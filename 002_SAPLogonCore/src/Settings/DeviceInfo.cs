@@ -19,7 +19,7 @@ namespace SAP.Logon.Core.Settings
     [Threading(ThreadingModel.Both)]
     [Version(51249152u)]
     [Activatable(51249152u)]
-    internal sealed class DeviceInfo
+    public sealed class DeviceInfo
         : IDeviceInfoClass
     {
         #region Constructors

@@ -11,7 +11,7 @@ namespace SAP.Logon.Core.Settings
     [Threading(ThreadingModel.Both)]
     [Version(51249152u)]
     [Activatable(typeof(IFeatureVectorPolicyFactory), 51249152u)]
-    internal sealed partial class FeatureVectorPolicy2 : IFeatureVectorPolicyClass
+    public sealed partial class FeatureVectorPolicy2 : IFeatureVectorPolicyClass
     {
         #region Constructors
 

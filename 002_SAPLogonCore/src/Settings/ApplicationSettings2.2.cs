@@ -1,6 +1,0 @@
-namespace SAP.Logon.Core.Settings
-{
-    partial class ApplicationSettings2
-    {
-    }
-}
