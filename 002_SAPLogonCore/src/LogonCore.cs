@@ -14,14 +14,20 @@ namespace SAP.Logon.Core
     public sealed class CertificateData : global::SAP.Logon.Core.ICertificateDataClass, global::Windows.Foundation.IStringable
     {
         /// <summary>Initializes a new instance of the <see cref="CertificateData"/> class.</summary>
-        public extern CertificateData();
+        public CertificateData()
+        {
+        }
+
+        public byte[] CertificateBlob { get; set; }
+
+        public string PfxKey { get; set; }
 
         /// <summary>
         /// Explicit implementation of IStringable.ToString. Windows Runtime callers reach it
         /// through the interface, while C# code calling ToString on a CertificateData variable gets
         /// the ordinary object method instead.
         /// </summary>
-        extern string global::Windows.Foundation.IStringable.ToString();
+        string global::Windows.Foundation.IStringable.ToString() { return nameof(CertificateData); }
     }
 
     /// <summary>
@@ -37,21 +43,21 @@ namespace SAP.Logon.Core
     {
         /// <summary>Gets the Delete static property.</summary>
         /// <returns>The Delete static property.</returns>
-        public static extern string Delete
+        public static string Delete
         {
             // Getter only; compare destroy types against these properties rather than against
             // copied literal text.
-            get;
+            get { return global::SAP.Logon.Core.Util.LogonErrorReason.Delete; }
         }
         /// <summary>
         /// Delete and TooManyRetries are the named values this code offers for the destroyType
         /// string taken by CreateRegistrationDestroyedEventArgs.
         /// </summary>
-        public static extern string TooManyRetries
+        public static string TooManyRetries
         {
-            get;
+            get { return global::SAP.Logon.Core.Util.LogonErrorReason.TooManyRetries; }
         }
-        extern string global::Windows.Foundation.IStringable.ToString();
+        string global::Windows.Foundation.IStringable.ToString() { return nameof(DestroyTypes); }
     }
 
     /// <summary>
@@ -179,9 +185,13 @@ namespace SAP.Logon.Core
     public sealed class LogonContext : global::SAP.Logon.Core.ILogonContextClass, global::Windows.Foundation.IStringable
     {
         /// <summary>Initializes a new instance of the <see cref="LogonContext"/> class.</summary>
-        public extern LogonContext();
+        private readonly global::SAP.Logon.Core.LogonContextData data = new global::SAP.Logon.Core.LogonContextData();
 
-        extern string global::Windows.Foundation.IStringable.ToString();
+        public LogonContext()
+        {
+        }
+
+        string global::Windows.Foundation.IStringable.ToString() { return this.data.ToString(); }
     }
 
     /// <summary>
@@ -203,118 +213,129 @@ namespace SAP.Logon.Core
         /// <param name="applicationId">The ApplicationId used to identify the LogonCore object.</param>
         /// <returns>When it completes successfully, returns a task to access the newly instantiated LogonCore object</returns>
         [global::Windows.Foundation.Metadata.OverloadAttribute("InitWithApplicationIdAsync1")]
-        public static extern global::Windows.Foundation.IAsyncOperation<global::SAP.Logon.Core.LogonCore> InitWithApplicationIdAsync(string applicationId);
+        public static global::Windows.Foundation.IAsyncOperation<global::SAP.Logon.Core.LogonCore> InitWithApplicationIdAsync(string applicationId) { return InitWithApplicationIdAsync(applicationId, false); }
 
         /// <summary>Asynchronously instantiates a new LogonCore object with a specified application id and a flag to enable multi user mode.</summary>
         /// <param name="applicationId">The ApplicationId used to identify the LogonCore object.</param>
         /// <param name="multiUserMode"><code>True</code> for multiple users allowed or <code>False</code> otherwise.</param>
         /// <returns>When it completes successfully, returns a task to access the newly instantiated LogonCore object.</returns>
         [global::Windows.Foundation.Metadata.OverloadAttribute("InitWithApplicationIdAsync2")]
-        public static extern global::Windows.Foundation.IAsyncOperation<global::SAP.Logon.Core.LogonCore> InitWithApplicationIdAsync(string applicationId, bool multiUserMode);
+        public static global::Windows.Foundation.IAsyncOperation<global::SAP.Logon.Core.LogonCore> InitWithApplicationIdAsync(string applicationId, bool multiUserMode) { return global::System.WindowsRuntimeSystemExtensions.AsAsyncOperation(InitAsync(applicationId, multiUserMode)); }
+
+        private global::SAP.Logon.Core.LogonCore2 core;
+
+        // The fuller twin does the work; its property notices are passed on to this object's
+        // listeners.
+        private static async global::System.Threading.Tasks.Task<global::SAP.Logon.Core.LogonCore> InitAsync(string applicationId, bool multiUserMode)
+        {
+            var logonCore = new global::SAP.Logon.Core.LogonCore { core = await global::System.WindowsRuntimeSystemExtensions.AsTask(global::SAP.Logon.Core.LogonCore2.InitWithApplicationIdAsync(applicationId, multiUserMode)) };
+            logonCore.core.PropertyChanged += (sender, e) => logonCore.PropertyChanged?.Invoke(logonCore, new global::Windows.UI.Xaml.Data.PropertyChangedEventArgs(e.PropertyName));
+            return logonCore;
+        }
 
         /// <summary>Free resources used by the LogonCore object.</summary>
-        public extern void Close();
+        public void Close() { this.core.Dispose(); }
 
         /// <summary>Occurs when a property value changes.</summary>
-        public extern event global::Windows.UI.Xaml.Data.PropertyChangedEventHandler PropertyChanged;
+        public event global::Windows.UI.Xaml.Data.PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>Logon framework should be notified when the application has entered background.</summary>
-        public extern void ApplicationWentIntoBackground();
+        public void ApplicationWentIntoBackground() { this.core.ApplicationWentIntoBackground(); }
 
         /// <summary>Logon framework should be notified when the application has entered foreground.</summary>
-        public extern void ApplicationWentIntoForeground();
+        public void ApplicationWentIntoForeground() { this.core.ApplicationWentIntoForeground(); }
 
         /// <summary>Use this method to abort the current registration.</summary>
-        public extern void CancelRegistration();
+        public void CancelRegistration() { this.core.CancelRegistration(); }
 
         /// <summary>Update the backend password in the secure store.</summary>
         /// <param name="newPassword">The new backend password.</param>
         /// <returns>Schedules an asynchronous task.</returns>
         [global::Windows.Foundation.Metadata.OverloadAttribute("ChangeBackendPasswordAsync1")]
-        public extern global::Windows.Foundation.IAsyncAction ChangeBackendPasswordAsync(string newPassword);
+        public global::Windows.Foundation.IAsyncAction ChangeBackendPasswordAsync(string newPassword) { return this.core.ChangeBackendPasswordAsync(newPassword); }
 
         /// <summary>Updates the backend password with the specified password and optionally validates it against the gateway.</summary>
         /// <param name="newPassword">New password to be updated.</param>
         /// <param name="shouldValidate">Indicates whether the password has to be validated with the gateway.</param>
         /// <returns>Asynchronous task.</returns>
         [global::Windows.Foundation.Metadata.OverloadAttribute("ChangeBackendPasswordAsync2")]
-        public extern global::Windows.Foundation.IAsyncAction ChangeBackendPasswordAsync(string newPassword, bool shouldValidate);
+        public global::Windows.Foundation.IAsyncAction ChangeBackendPasswordAsync(string newPassword, bool shouldValidate) { return this.core.ChangeBackendPasswordAsync(newPassword, shouldValidate); }
 
         /// <summary>Use this method to update the secure store passcode.</summary>
         /// <param name="newPassode">The new secure store passcode.</param>
         /// <returns>Schedules an asynchronous task.</returns>
         [global::Windows.Foundation.Metadata.OverloadAttribute("ChangeSecureStorePasscodeAsync1")]
-        public extern global::Windows.Foundation.IAsyncAction ChangeSecureStorePasscodeAsync(string newPassode);
+        public global::Windows.Foundation.IAsyncAction ChangeSecureStorePasscodeAsync(string newPassode) { return this.core.ChangeSecureStorePasscodeAsync(newPassode); }
 
         /// <summary>Changes the secure store passcode with the specified old and new passcodes.</summary>
         /// <param name="oldPasscode">Old passcode.</param>
         /// <param name="newPassode">New passcode.</param>
         /// <returns>Asynchronous task.</returns>
         [global::Windows.Foundation.Metadata.OverloadAttribute("ChangeSecureStorePasscodeAsync2")]
-        public extern global::Windows.Foundation.IAsyncAction ChangeSecureStorePasscodeAsync(string oldPasscode, string newPassode);
+        public global::Windows.Foundation.IAsyncAction ChangeSecureStorePasscodeAsync(string oldPasscode, string newPassode) { return this.core.ChangeSecureStorePasscodeAsync(oldPasscode, newPassode); }
 
         /// <summary>Use this method to update the secure store timeout.</summary>
         /// <param name="timeoutInSeconds">The timeout in seconds.</param>
         /// <returns>Asynchronous task.</returns>
-        public extern global::Windows.Foundation.IAsyncAction ChangeSecureStoreTimeOutAsync(uint timeoutInSeconds);
+        public global::Windows.Foundation.IAsyncAction ChangeSecureStoreTimeOutAsync(uint timeoutInSeconds) { return this.core.ChangeSecureStoreTimeOutAsync(timeoutInSeconds); }
 
         /// <summary>Retrieves the specified object from the secure store.</summary>
         /// <param name="key">The key used to represent the object in securestore.</param>
         /// <returns>Asynchronous task. The task result contains the retrieved object.</returns>
-        public extern global::Windows.Foundation.IAsyncOperation<object> GetObjectFromSecureStoreAsync(string key);
+        public global::Windows.Foundation.IAsyncOperation<object> GetObjectFromSecureStoreAsync(string key) { return this.core.GetObjectFromSecureStoreAsync(key); }
 
         /// <summary>Locks the SecureStore.</summary>
-        public extern void LockSecureStore();
+        public void LockSecureStore() { this.core.LockSecureStore(); }
 
         /// <summary>Use this method to forcefully log out.</summary>
         /// <returns>Schedules an asynchronous task.</returns>
-        public extern global::Windows.Foundation.IAsyncAction LogoutAsync();
+        public global::Windows.Foundation.IAsyncAction LogoutAsync() { return this.core.LogoutAsync(); }
 
         /// <summary>Restores the cookies.</summary>
         /// <returns>Asynchronous task.</returns>
-        public extern global::Windows.Foundation.IAsyncAction RestoreCookiesAsync();
+        public global::Windows.Foundation.IAsyncAction RestoreCookiesAsync() { return this.core.RestoreCookiesAsync(); }
 
         /// <summary>Use this method to save an object to the secure store.</summary>
         /// <param name="objectValue">The value of the data object to be stored in the secure store.</param>
         /// <param name="key">Value to be used as the data object's key.</param>
         /// <returns>Schedules an asynchronous task.</returns>
-        public extern global::Windows.Foundation.IAsyncAction SetObjectInSecureStoreAsync(object objectValue, string key);
+        public global::Windows.Foundation.IAsyncAction SetObjectInSecureStoreAsync(object objectValue, string key) { return this.core.SetObjectInSecureStoreAsync(objectValue, key); }
 
         /// <summary>Sets the current username to the specified username.</summary>
         /// <param name="deviceUserId">The username.</param>
         /// <param name="displayName">The display name for the specified username.</param>
         /// <returns>Asynchronous task.</returns>
-        public extern global::Windows.Foundation.IAsyncAction SetUserNameAsync(string deviceUserId, string displayName);
+        public global::Windows.Foundation.IAsyncAction SetUserNameAsync(string deviceUserId, string displayName) { return this.core.SetUserNameAsync(deviceUserId, displayName); }
 
         /// <summary>Use this method to unlock the secure store.</summary>
         /// <param name="passcode">Passcode used to unlock the secure store.</param>
         /// <returns>Schedules an asynchronous task.</returns>
         [global::Windows.Foundation.Metadata.OverloadAttribute("UnlockSecureStoreAsync1")]
-        public extern global::Windows.Foundation.IAsyncAction UnlockSecureStoreAsync(string passcode);
+        public global::Windows.Foundation.IAsyncAction UnlockSecureStoreAsync(string passcode) { return this.core.UnlockSecureStoreAsync(passcode); }
 
         /// <summary>Unlock the secure store with the specified passcode and DeviceUserId.</summary>
         /// <param name="passcode">Passcode used to unlock the secure store.</param>
         /// <param name="deviceUserId">The username that is stored in the secure store.</param>
         /// <returns>Asynchronous task.</returns>
         [global::Windows.Foundation.Metadata.OverloadAttribute("UnlockSecureStoreAsync2")]
-        public extern global::Windows.Foundation.IAsyncAction UnlockSecureStoreAsync(string passcode, string deviceUserId);
+        public global::Windows.Foundation.IAsyncAction UnlockSecureStoreAsync(string passcode, string deviceUserId) { return this.core.UnlockSecureStoreAsync(passcode, deviceUserId); }
 
         /// <summary>Unregister from SAMLProvider. It is automatically logged out as well.</summary>
         /// <returns>Schedules an asynchronous task.</returns>
         [global::Windows.Foundation.Metadata.OverloadAttribute("UnregisterAsync1")]
-        public extern global::Windows.Foundation.IAsyncAction UnregisterAsync();
+        public global::Windows.Foundation.IAsyncAction UnregisterAsync() { return this.core.UnregisterAsync(); }
 
         /// <summary>Unregister from SAMLProvider with a specified Username. It is automatically logged out as well.</summary>
         /// <param name="deviceUserId">username for which the registration should be deleted.</param>
         /// <returns>Asynchronous task.</returns>
         [global::Windows.Foundation.Metadata.OverloadAttribute("UnregisterAsync2")]
-        public extern global::Windows.Foundation.IAsyncAction UnregisterAsync(string deviceUserId);
+        public global::Windows.Foundation.IAsyncAction UnregisterAsync(string deviceUserId) { return this.core.UnregisterAsync(deviceUserId); }
 
         /// <summary>
         /// Explicit IStringable implementation, as on the other classes in this file; it is reached
         /// through the interface only.
         /// </summary>
-        extern string global::Windows.Foundation.IStringable.ToString();
+        string global::Windows.Foundation.IStringable.ToString() { return this.core.ToString(); }
     }
 }
 namespace SAP.Logon.Core.Settings

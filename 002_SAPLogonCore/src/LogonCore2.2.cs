@@ -11,6 +11,7 @@
  * HTTP filters.
  */
 using SAP.CertificateProvider;
+using SAP.Net.Http;
 using SAP.SecureStore;
 using SAP.Supportability.Logging;
 using System;
@@ -53,7 +54,7 @@ namespace SAP.Logon.Core
         {
             // Makes no migration check, because the migration error message sends callers to this
             // method to perform the migration.
-            return InternalUnlockSecureStoreAsync(passcode, deviceUserId).AsAsyncAction();
+            return InitializeWithDeviceUserIdAsync(deviceUserId, passcode).AsAsyncAction();
         }
 
         /// <summary>
@@ -96,7 +97,7 @@ namespace SAP.Logon.Core
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<UserLoggedOutEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref lastDeviceUserTokens).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<UserLoggedOutEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref lastDeviceUserTokens).AddEventHandler(value);
             }
             remove
             {
@@ -215,6 +216,18 @@ namespace SAP.Logon.Core
             // LogoutCoreAsync is started on the thread pool, and the returned task completes when
             // that work completes.
             return Task.Run(LogoutCoreAsync);
+        }
+
+        /// <summary>
+        /// Ends the current user's session: the secure store is locked, the device user is
+        /// forgotten, the authentication cache is cleared and UserLoggedOut is raised.
+        /// </summary>
+        private async Task LogoutCoreAsync()
+        {
+            LockSecureStore();
+            this.DeviceUser = null;
+            await ClearAuthenticationCacheAsync();
+            EventRegistrationTokenTable<EventHandler<UserLoggedOutEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref lastDeviceUserTokens).InvocationList?.Invoke(this, new UserLoggedOutEventArgs());
         }
 
         /// <summary>
@@ -379,13 +392,8 @@ namespace SAP.Logon.Core
                 }
             }
 
-            var multiUserInfo = new UserInfo();
-
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream(serializedValue))
-            {
-                // The deserialized record replaces the fields of a new UserInfo.
-                multiUserInfo.Deserialize(ms);
-            }
+            // The record is the UTF-8 text that SaveDeviceUserAsync stored.
+            var multiUserInfo = UserInfo.Deserialize(System.Text.Encoding.UTF8.GetString(serializedValue));
 
             return multiUserInfo;
         }

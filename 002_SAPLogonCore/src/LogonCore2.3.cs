@@ -204,7 +204,7 @@ namespace SAP.Logon.Core
                 {
                     try
                     {
-                        await InternalRegisterWithContextAsync(context, tokenSource, domain);
+                        await SafeRegisterUserAsync(context, tokenSource, domain);
                     }
                     catch (Exception ex)
                     {
@@ -231,6 +231,24 @@ namespace SAP.Logon.Core
                 }
                 State.IsExecutionInProgress = false;
             }
+        }
+
+        /// <summary>
+        /// Builds the registration request and URL for one registration context.
+        /// </summary>
+        private sealed class RegistrationRequestBuilder
+        {
+            private readonly LogonCore2 logonCore;
+            internal RegistrationContext2 registrationContext;
+
+            internal RegistrationRequestBuilder(LogonCore2 logonCore)
+            {
+                this.logonCore = logonCore;
+            }
+
+            internal HttpRequestMessage CreateRegistrationRequest(Uri url) => this.logonCore.CreateRegistrationRequest(this.registrationContext, url);
+
+            internal Uri BuildRegistrationUrl(string urlSuffix, ApiVersion registrationServiceVersion) => this.logonCore.BuildRegistrationUrl(this.registrationContext, urlSuffix, registrationServiceVersion);
         }
 
         private HttpRequestMessage CreateRegistrationRequest(RegistrationContext2 registrationContext, Uri url)

@@ -33,7 +33,7 @@ namespace SAP.Logon.Core
         {
             // The builder's registrationContext is set just below, before its methods are handed
             // out as delegates, because both delegates read it.
-            var requestBuilder = new RegistrationRequestBuilder();
+            var requestBuilder = new RegistrationRequestBuilder(this);
 
             // Store LogonContext
             logonContext = context;
@@ -178,7 +178,7 @@ namespace SAP.Logon.Core
         /// Sends the registration request with the given registration service version. When the server rejects it and the
         /// application asked for the latest version, the request is repeated with the next lower version.
         /// </summary>
-        private async Task<ResponseWithRegistrationServiceVersion> SendRequestWithRegistrationServiceVersionAsync(
+        internal async Task<ResponseWithRegistrationServiceVersion> SendRequestWithRegistrationServiceVersionAsync(
             ApiVersion registrationServiceVersionCurrent, RegistrationContext2 registrationContext, HttpClient client,
             Func<string, ApiVersion, Uri> uriCreator, Func<Uri, HttpRequestMessage> requestCreator)
         {

@@ -102,10 +102,10 @@ namespace SAP.Logon.Core
                 try
                 {
                     // The application URL is kept per user under keyApplicationUri plus the user
-                    // id. A failure in this step or in SetMultiUserAsync is only logged, so the
+                    // id. A failure in this step or in UpdateUserAsync is only logged, so the
                     // method still completes.
                     this.SaveToLocalSettings(keyApplicationUri + userId, this.ApplicationSettings.ApplicationUrl.AbsoluteUri);
-                    await this.SetMultiUserAsync(userId);
+                    await this.UpdateUserAsync(userId);
                 }
                 catch (Exception e)
                 {

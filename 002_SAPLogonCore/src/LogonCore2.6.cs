@@ -76,7 +76,7 @@ namespace SAP.Logon.Core
             try
             {
                 await this.dataVault.UnlockAsync(passcode);
-                await this.SetMultiUserAsync(deviceUserId);
+                await this.UpdateUserAsync(deviceUserId);
 
                 // In multi-user mode a successful unlock alone establishes that a registered
                 // secure store exists.
@@ -136,7 +136,7 @@ namespace SAP.Logon.Core
                     {
                         // The user is bound again so that the vault's policy can be read for the
                         // error.
-                        await this.SetMultiUserAsync(deviceUserId);
+                        await this.UpdateUserAsync(deviceUserId);
                 
                         DataVaultPasswordPolicy passcodePolicy = this.dataVault.PasswordPolicy;
                         // The policy is copied into the exception's Data under
@@ -184,7 +184,7 @@ namespace SAP.Logon.Core
                 this.ShouldHandleSamlRequests,
                 this,
                 CreateCertificateProviderHelper(),
-                registrationServiceVersion == ApiVersion.None ? ApiVersion.V3 : registrationServiceVersion);
+                registrationServiceVersion == ApiVersion.Default ? ApiVersion.V3 : registrationServiceVersion);
         }
 
         private async Task UpdateUserAsync(string deviceUserId)

@@ -81,7 +81,7 @@ namespace SAP.Logon.Core
                 // GetOrCreateEventRegistrationTokenTable creates the table in
                 // registrationDestroyedTokens on first use, so the field can stay null until a
                 // handler is added or the event is raised.
-                return EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs>>
+                EventRegistrationTokenTable<EventHandler<RegistrationDestroyedEventArgs>>
                     .GetOrCreateEventRegistrationTokenTable(ref registrationDestroyedTokens)
                     .AddEventHandler(value);
             }
@@ -188,6 +188,19 @@ namespace SAP.Logon.Core
         /// </summary>
         internal static bool isMockUsed;
 
+        public string ApplicationId { get; private set; }
+        public bool MultiUserMode { get; private set; }
+        public bool ShouldHandleSamlRequests { get; set; }
+        public bool ShouldHandleApplicationSettings { get; set; } = true;
+        public bool ShouldHandleGatewayServer { get; set; } = true;
+        internal bool ShouldMigrateToMultiUserMode { get; set; }
+        public UserInfo DeviceUser { get; private set; }
+        public UserInfo LastDeviceUser { get; private set; }
+        internal string CookieString { get; set; }
+        private const string HTTP_HEADER_SERVER = "Server";
+        public ICertificateProvider CertificateProvider { get; set; }
+        public SAP.CertificateProvider.ICertificateProvider X509CertificateProvider { get; set; }
+
         #endregion
 
         #region initialization
@@ -227,10 +240,7 @@ namespace SAP.Logon.Core
         {
             // The instance is returned only after its store has been obtained; if that step
             // throws, the exception reaches the caller and no instance is handed out.
-            LogonCore2 logonCore = new LogonCore2();
-            await logonCore.CreateDataStoreWithApplicationIdAsync(applicationId, multiUserMode);
-
-            return logonCore;
+            return await InitializeAsync(applicationId, multiUserMode);
         }
 
         /// <summary>
@@ -346,7 +356,7 @@ namespace SAP.Logon.Core
             // Re-keys the vault with passcode before storing logonContext, so the stored context
             // is protected by the new passcode.
             CheckIfDisposed();
-            return InternalPersistRegistrationAsync(passcode, logonContext).AsAsyncAction();
+            return InitializeSecureStoreAsync(logonContext, passcode).AsAsyncAction();
         }
 
         /// <summary>
@@ -368,7 +378,7 @@ namespace SAP.Logon.Core
             }
             // Single-user mode unregisters with the logonContext field, so after LockSecureStore
             // has cleared it this path throws ArgumentNullException.
-            return DeleteRegisteredUserWithLogonContextAsync(logonContext, null, null).AsAsyncAction();
+            return InternalDestroyRegistrationAsync(logonContext).AsAsyncAction();
         }
 
         private Task InternalRegisterWithContextAsync(LogonContextData context, string domain = null)
@@ -380,7 +390,7 @@ namespace SAP.Logon.Core
             // tokenSource gets disposed in InternalRegister on success
             tokenSource = new CancellationTokenSource(30000);
             // handle starting to connect in task, so it always can be cancelled
-            return Task.Run(async () => await InternalRegisterWithContextAsync(context, tokenSource, domain), tokenSource.Token);
+            return Task.Run(async () => await RunRegistrationAsync(context, domain), tokenSource.Token);
         }
 
         /// <summary>
@@ -403,94 +413,6 @@ namespace SAP.Logon.Core
                 || !Uri.IsWellFormedUriString("http://" + context.RegistrationContext.ServerHost, UriKind.Absolute))
             {
                 throw new LogonCoreException(LogonErrorCode.InvalidHost, "Host is not valid.");
-            }
-        }
-
-        /// <summary>
-        /// Runs the whole registration on one HTTP client: credentials, version detection, the
-        /// registration GET, settings parsing, the URL record, certificate import, the state change
-        /// and the gateway connection.
-        /// </summary>
-        private async Task InternalRegisterWithContextAsync(LogonContextData context, CancellationTokenSource tokenSource, string domain = null)
-        {
-            // The certificate helper stays alive until the gateway connection has finished, since
-            // both steps use it.
-            using (CertificateProviderHelper certificateProvider = CreateCertificateProviderHelper())
-            {
-                // The handler is created before the try, so an exception here is not wrapped as
-                // RegistrationFailed.
-                Windows.Web.Http.Filters.HttpBaseProtocolFilter handler = await CreateHandlerAsync(certificateProvider);
-                try
-                {
-                    using (var client = CreateHttpClient(handler))
-                    {
-                        AddCredentials(context.RegistrationContext, handler, client); // before other requests because of warning in iOS SDK
-                        // Yields the context's own version, or the one detected by probing the
-                        // server when that is UNKNOWN.
-                        ApiVersion serviceVersion = await GetRegistrationServiceVersionFromServerAsync(context.RegistrationContext, client, tokenSource);
-                        // The registration GET is built per attempt from the host and the version
-                        // that will actually be used; the response comes back with the version
-                        // that produced it.
-                        ResponseWithRegistrationServiceVersion response = await SendRequestWithRegistrationServiceVersionAsync(serviceVersion, context.RegistrationContext, client,
-                            (host, usedVersion) => context.RegistrationContext.GetRegistrationUri(host, usedVersion, DefaultUrl, RegistrationAcceptHeader), r => new HttpRequestMessage(HttpMethod.Get, r));
-                        // The settings parsed here are read on the next line to build the
-                        // application URL stored in local settings.
-                        await ParseApplicationSettingsAsync(response.Response, domain, response.UsedRegistrationServiceVersion);
-                        // set the Uri after we are sure that we are actually successfully registered!
-                        SaveToLocalSettings(keyApplicationUri, (ApplicationSettings.UseHttps ? Uri.UriSchemeHttps : Uri.UriSchemeHttp) + Uri.SchemeDelimiter + context.RegistrationContext.ServerHost + "/" + ApplicationSettings.ApplicationEndpointUrl);
-
-                        // The certificate imported is the one delivered in the parsed application
-                        // settings.
-                        if (!isMockUsed && certificateProvider.IsAvailable)
-                        {
-                            // Not required, but we want to import in anyway (e.g. in case of X509FileCertificateProvider)
-                            try
-                            {
-                                await certificateProvider.ImportAsync(ApplicationSettings.ClientCertificate);
-                            }
-                            catch
-                            {
-                                // Ignore exception
-                            }
-                        }
-
-                        // State is announced both before and after the status change, so listeners
-                        // bound to it see both the old and the new status.
-                        NotifyPropertyChanged("State");
-                        State.Status = LogonCoreState.State.REGISTERED;
-                        NotifyPropertyChanged("State");
-
-                        // The gateway connection is made with its own handler and client, still
-                        // before the certificate helper is disposed.
-                        await TryToConnectGatewayServerAsync(context, domain);
-                    }
-
-                }
-                catch (Exception e)
-                {
-                    // LogonCoreExceptions keep their specific error codes; anything else, such as
-                    // a COMException from the platform, becomes RegistrationFailed with the
-                    // original message appended.
-                    if (e is LogonCoreException)
-                    {
-                        throw;
-                    }
-                    else
-                    {
-                        throw new LogonCoreException(LogonErrorCode.RegistrationFailed, "Registration Failed because " + e.Message, e);
-                    }
-                }
-                finally
-                {
-                    // This method owns the source it was given and disposes it in every outcome.
-                    tokenSource.Dispose(); // timeout over or Exception thrown or registration successfull
-                    // The field is cleared only if it still refers to this source, so a source
-                    // created by a newer registration in the meantime stays in place.
-                    if (this.tokenSource == tokenSource)
-                    {
-                        this.tokenSource = null;
-                    }
-                }
             }
         }
 
@@ -630,7 +552,7 @@ namespace SAP.Logon.Core
             // in place.
             if (ShouldHandleApplicationSettings)
             {
-                applicationSettings = await ApplicationSettings2.CreateAsync(response, usedRegistrationServiceVersion);
+                await UpdateApplicationSettingsFromResponseAsync(response, usedRegistrationServiceVersion);
             }
         }
 
@@ -640,20 +562,7 @@ namespace SAP.Logon.Core
             // as successful.
             if (ShouldHandleGatewayServer)
             {
-                using (CertificateProviderHelper certificateProvider = this.CreateCertificateProviderHelper())
-                {
-                    // A fresh handler and client are used, so the credentials must be added again
-                    // for this server.
-                    var handler = await CreateHandlerAsync(certificateProvider);
-                    using (var client = CreateHttpClient(handler))
-                    {
-                        // add user/pass credentials to request on gateway server, this is needed when
-                        // gateway and odata servers are different
-                        AddCredentials(logonContext.RegistrationContext, handler, client);
-                        // property update will occure here in internal connect!!!
-                        await InternalConnectAsync(true, false, null, InternalAuthenticationValue.FromRegistration, client);
-                    }
-                }
+                await CompleteRegistrationAsync(logonContext);
             }
         }
 
@@ -832,7 +741,7 @@ namespace SAP.Logon.Core
             // the vault.
             await CleanUpStateAsync(deviceUserId);
 
-            await DeleteUserCertificate();
+            await CreateCertificateProviderHelper().DeleteCertificateAsync();
 
             // mlc specific
             DeleteLocalSettings(deviceUserId);
@@ -881,7 +790,7 @@ namespace SAP.Logon.Core
             {
                 throw new LogonCoreException(LogonErrorCode.InvalidDeviceUserId, "Device user has to be defined in multi user mode. Call UnlockSecureStoreAsync(string passcode, string deviceUserId)");
             }
-            return InternalUnlockSecureStoreAsync(passcode, null).AsAsyncAction();
+            return InitializeWithDeviceUserIdAsync(null, passcode).AsAsyncAction();
         }
         /// <summary>
         /// A null deviceUserId selects dataVault, otherwise multiUserDataVault. WrongPassword and
@@ -1138,7 +1047,7 @@ namespace SAP.Logon.Core
         public IAsyncOperation<PasscodePolicyWithState> CheckPasscodePolicyChangedAsync()
         {
             CheckIfDisposed();
-            return CheckPasscodePolicyChangedInternalAsync().AsAsyncOperation();
+            return CheckPasscodePolicyChanged().AsAsyncOperation();
         }
 
         /// <summary>

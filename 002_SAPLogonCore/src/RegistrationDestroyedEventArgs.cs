@@ -46,6 +46,8 @@ namespace SAP.Logon.Core
 
         internal TaskCompletionSource<bool> CompleteEvent { get; }
 
+        internal System.Threading.EventWaitHandle InternalResetEvent { get; set; }
+
         public void Dispose()
         {
         }

@@ -28,7 +28,7 @@ namespace SAP.Net.Http
 
     public sealed class SamlAuthenticationProperties
     {
-        public string SamlFinishEndpoint { get; set; }
+        public Uri SamlFinishEndpoint { get; set; }
         public string SamlIdentifyingHeader { get; set; }
         public string SamlFinishEndpointParameter { get; set; }
     }
@@ -44,6 +44,21 @@ namespace SAP.Net.Http
 
         // Cookies live in the process-wide container of HttpBaseProtocolFilter, so nothing is to load.
         public void Load() { }
+    }
+
+    public static class Utilities
+    {
+        // Removes the shared cookies of the URL: those named, or all when no names are given.
+        public static void DeleteSharedCookies(Uri uri, string[] cookieNames)
+        {
+            foreach (System.Net.Cookie cookie in HttpBaseProtocolFilter.Cookies.GetCookies(uri))
+            {
+                if (cookieNames == null || cookieNames.Contains(cookie.Name))
+                {
+                    cookie.Expired = true;
+                }
+            }
+        }
     }
 
     public sealed class HttpClient : IDisposable
@@ -82,6 +97,8 @@ namespace SAP.Net.Http
         }
 
         public Task<HttpResponseMessage> GetAsync(Uri uri) => GetAsync(uri, HttpCompletionOption.ResponseContentRead, CancellationToken.None);
+
+        public Task<HttpResponseMessage> GetAsync(Uri uri, CancellationToken cancellationToken) => GetAsync(uri, HttpCompletionOption.ResponseContentRead, cancellationToken);
 
         public Task<HttpResponseMessage> GetAsync(Uri uri, HttpCompletionOption completionOption, CancellationToken cancellationToken) =>
             SendAsync(() => new HttpRequestMessage(HttpMethod.Get, uri), completionOption, cancellationToken);

@@ -394,6 +394,20 @@ namespace SAP.SecureStore
 
         public Task DeleteDataNameAsync(string name) => DeleteValueAsync(name);
 
+        // Removes every value; the message is what a passcode prompt would show, and no prompt is
+        // shown here.
+        public Task DeleteContainerElementsListAsync(string messageForUser)
+        {
+            EnsureUnlocked();
+            entries.Clear();
+            Save();
+            return Task.CompletedTask;
+        }
+
+        public Task SetCurrentRegisteredDeviceUserAsync(string deviceUserId) => SetStringAsync(CurrentDeviceUserName, deviceUserId);
+
+        private const string CurrentDeviceUserName = "CurrentRegisteredDeviceUser";
+
         public void Dispose() => Lock();
 
         private Task Put(string name, Entry entry)

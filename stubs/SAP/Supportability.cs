@@ -22,7 +22,7 @@ namespace SAP.Supportability.Logging
     // The levels, from the most to the least verbose; the names the callers use share values.
     public enum ClientLogLevel
     {
-        ALL = 0, DEBUG = 1, Debug = 1, INFO = 2, Info = 2, Information = 2, Warn = 3, Warning = 3, Error = 4, Fatal = 5, NONE = 6,
+        ALL = 0, DEBUG = 1, Debug = 1, INFO = 2, Info = 2, Information = 2, Warn = 3, Warning = 3, WARNING = 3, Error = 4, Fatal = 5, NONE = 6,
     }
 
     [Flags]
