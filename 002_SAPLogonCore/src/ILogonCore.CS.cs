@@ -163,13 +163,13 @@ namespace SAP.Logon.Core
             client.DefaultRequestHeaders.Expect.Clear();
             if (String.IsNullOrEmpty(registrationContext.ResourcePath) || !Convert.ToBoolean(registrationContext.ResourcePath.Length))
             {
-                if (registrationContext.WebServerType == ServerType.Apache)
+                if (registrationContext.WebServerType == WebServerType.Apache)
                 {
                     // For Apache or IIS the formatted default path replaces the suffix without any
                     // network call, and resourcePath is not written on this branch.
                     urlSuffix = Utilities.GetFormattedPathComponent(valueRelayServerDefaultPathApache);
                 }
-                else if (registrationContext.WebServerType == ServerType.Iis)
+                else if (registrationContext.WebServerType == WebServerType.Iis)
                 {
                     urlSuffix = Utilities.GetFormattedPathComponent(valueRelayServerDefaultPathIis);
                 }

@@ -124,7 +124,7 @@ namespace SAP.Logon.Core
                     dataVault = await DataVault.Create(storeId);
                     // CreateUserId returns a new GUID here, and not null, because MultiUserMode
                     // was set to true just above.
-                    await SaveDeviceUserAsync(new UserInfo { DeviceUserId = CreateUserId(), FriendlyName = "Main User", TimeRegistered = DateTime.Now });
+                    await SaveDeviceUserAsync(new UserInfo { UserId = CreateUserId(), DisplayName = "Main User", TimeRegistered = DateTime.Now });
 
                     try
                     {
@@ -309,14 +309,14 @@ namespace SAP.Logon.Core
             // SaveDeviceUserAsync.
             UserInfo user = users.FirstOrDefault((UserInfo info) =>
             {
-                return string.Compare(info.DeviceUserId, deviceUserId, StringComparison.Ordinal) == 0;
+                return string.Compare(info.UserId, deviceUserId, StringComparison.Ordinal) == 0;
             });
 
             // An unknown id is ignored without error.
             if (user == null)
                 return;
 
-            user.FriendlyName = displayName;
+            user.DisplayName = displayName;
 
             await SaveDeviceUserAsync(user);
         }

@@ -483,9 +483,9 @@ namespace SAP.Logon.Core
             tokenSource.Token.ThrowIfCancellationRequested();
             using (HttpRequestMessage request = registrationRequestGenerator())
             {
-                logger.debug("Request URL: {0}", request.RequestUri);
+                logger.LogDebug("Request URL: " + request.RequestUri);
                 response = await client.SendRequestAsync(request).AsTask(tokenSource.Token);
-                logger.debug("Response URL: {0}", response.RequestMessage.RequestUri);
+                logger.LogDebug("Response URL: " + response.RequestMessage.RequestUri);
                 try
                 {
                     // Throws for any non-success status; the catch below decides whether the

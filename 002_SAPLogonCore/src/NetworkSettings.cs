@@ -17,6 +17,10 @@ namespace SAP.Logon.Core
         private string samlFinishEndpointParameter;
         private string samlIdentifyingHeader;
 
+        public bool UseProxy { get; set; }
+
+        public bool AllowUI { get; set; }
+
         internal NetworkSettings()
         {
             // The defaults are written straight to the fields, and both are non-blank, so they

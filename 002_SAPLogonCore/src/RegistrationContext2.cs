@@ -420,5 +420,15 @@ namespace SAP.Logon.Core
                 NotifyPropertyChanged(nameof(GatewayPingPath));
             }
         }
+
+        [DataMember(Name = "applicationEndpointUrl")]
+        public string ApplicationEndpointUrl { get; set; }
+
+        [DataMember(Name = "webServerType")]
+        public WebServerType WebServerType { get; set; }
+
+        internal IDictionary<string, string> RegistrationParameters { get; set; }
+
+        internal string ApplicationConfigurationId { get; set; }
     }
 }

@@ -10,5 +10,6 @@ namespace SAP.Logon.Core
     [MarshalingBehavior(MarshalingType.Agile)]
     public sealed class RegistrationUser : IRegistrationUserInfoClass
     {
+        public string DisplayName { get; set; }
     }
 }

@@ -17,6 +17,21 @@ namespace SAP.Logon.Core
     [MarshalingBehavior(MarshalingType.Agile)]
     public sealed class UserInfo : IUserInfoClass
     {
+        [DataMember]
+        public string UserId { get; set; }
+
+        [DataMember]
+        public string DisplayName { get; set; }
+
+        [DataMember]
+        public bool UsingDefaultPasscode { get; set; }
+
+        [DataMember]
+        public DateTime TimeRegistered { get; set; }
+
+        [DataMember]
+        internal string LogonCoreV1Config { get; set; }
+
         internal string Serialize()
         {
             using (var ms = new MemoryStream())

@@ -1333,6 +1333,10 @@ namespace SAP.Logon.Core.Settings
         /// <value>The vault.</value>
         internal DataVault Vault { get; set; }
 
+        public Uri CookieUrl { get; internal set; }
+
+        public string CookieString { get; internal set; }
+
         /// <summary>
         ///     Gets or sets the metadata.
         /// </summary>
@@ -2618,6 +2622,10 @@ namespace SAP.Logon.Core.Settings
             ///     Gets the kind of the collection that can be defined for each metadata property.
             /// </summary>
             public SettingsCollectionMode CollectionKind { get; internal set; }
+
+            PropertyType IMetaProperty.Type => (PropertyType)this.Type;
+
+            CollectionKind IMetaProperty.CollectionKind => (CollectionKind)this.CollectionKind;
         }
 
         /// <summary>
@@ -2658,7 +2666,7 @@ namespace SAP.Logon.Core.Settings
                 // Invariant culture, so "1.5" parses as 1.5 whatever the device locale.
                 var formatProvider = CultureInfo.InvariantCulture;
 
-                switch (metaProperty.Type)
+                switch ((MetaValueType)metaProperty.Type)
                 {
                     case MetaValueType.Boolean:
                         // bool.Parse accepts true or false in any letter case; other text such as
@@ -2722,7 +2730,7 @@ namespace SAP.Logon.Core.Settings
             /// </summary>
             /// <param name="metaProperty">The meta property.</param>
             internal Property(IMetaProperty metaProperty)
-                : base(metaProperty.Name, metaProperty.Type)
+                : base(metaProperty.Name, (MetaValueType)metaProperty.Type)
             {
                 // Copies the descriptor fields; IsDirty starts true and the value constructor
                 // resets it.
@@ -2730,7 +2738,7 @@ namespace SAP.Logon.Core.Settings
                 this.IsReadOnly = metaProperty.IsReadOnly;
                 this.TypeName = metaProperty.TypeName;
                 this.IsDirty = true;
-                this.CollectionKind = metaProperty.CollectionKind;
+                this.CollectionKind = (SettingsCollectionMode)metaProperty.CollectionKind;
             }
 
             /// <summary>

@@ -22,5 +22,14 @@ namespace SAP.Logon.Core.Settings
         }
 
         #endregion
+
+        public string Id { get; private set; }
+        public string Name { get; internal set; }
+        public string Description { get; internal set; }
+        public string JsModule { get; internal set; }
+        public string DisplayName { get; internal set; }
+        public string Version { get; internal set; }
+        public string WhiteList { get; internal set; }
+        public string PluginName { get; internal set; }
     }
 }

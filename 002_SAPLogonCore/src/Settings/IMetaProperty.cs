@@ -27,6 +27,16 @@ namespace SAP.Logon.Core.Settings
         string TypeName { get; }
 
         /// <summary>
+        /// Gets property type.
+        /// </summary>
+        PropertyType Type { get; }
+
+        /// <summary>
+        /// Gets value indicating if the property holds a collection.
+        /// </summary>
+        CollectionKind CollectionKind { get; }
+
+        /// <summary>
         /// Checks if the specified property value is correct and valid.
         /// </summary>
         /// <param name="propertyValue">Property value.</param>
