@@ -1,7 +1,10 @@
 // Runs each job of the two libraries against the registration server stand-in, started here on a
 // free port, and prints what each step returns.
 using System;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Text;
 using System.Threading.Tasks;
+using SAP.Logon.Core;
 using SAP.Usage;
 using Stubs.Server;
 using Windows.Web.Http.Filters;
@@ -12,12 +15,15 @@ namespace Example
     {
         private static void Show(string step, object result) => Console.WriteLine(step + ": " + result);
 
+        private static string Text(object buffer) => Encoding.UTF8.GetString(((Windows.Storage.Streams.IBuffer)buffer).ToArray());
+
         private static async Task Main()
         {
             using (var server = new RegistrationServer())
             {
                 Show("server stand-in", server.Url);
                 await UsageJobsAsync(server);
+                await LogonJobsAsync(server);
             }
         }
 
@@ -51,6 +57,37 @@ namespace Example
             Show("device info equal", new DeviceInfo().Equals(new DeviceInfo()));
             await usage.DestroyAsync();
             Show("usage store exists after destroy", await usage.CheckExistenceAsync());
+        }
+
+        private static async Task LogonJobsAsync(RegistrationServer server)
+        {
+            LogonCore2 core = await LogonCore2.InitWithApplicationIdAsync("com.example.logon");
+            Show("logon init, registered", core.State.IsRegistered);
+            LogonContextData context = core.LogonContext;
+            RegistrationContext2 registration = context.RegistrationContext;
+            registration.ServerHost = "127.0.0.1";
+            registration.ServerPort = (ushort)server.Port;
+            registration.BackendUserName = "user";
+            registration.BackendPassword = "secret";
+            registration.CommunicatorId = RegistrationContext2.CommunicatorIdRest;
+            await core.RegisterWithContextAsync(context);
+            Show("register, connection id", core.ApplicationSettings.ApplicationConnectionId);
+            await core.PersistRegistrationAsync("Passcode1", context);
+            Show("persist, has secure store", core.State.HasSecureStore);
+            await core.SetObjectInSecureStoreAsync(Encoding.UTF8.GetBytes("a secret value"), "note");
+            core.LockSecureStore();
+            try { await core.GetObjectFromSecureStoreAsync("note"); }
+            catch (Exception e) { Show("lock, read while locked fails", e.GetType().Name); }
+            await core.UnlockSecureStoreAsync("Passcode1");
+            Show("unlock, secure store get", Text(await core.GetObjectFromSecureStoreAsync("note")));
+            await core.ChangeSecureStorePasscodeAsync("Passcode1", "Passcode2");
+            core.LockSecureStore();
+            await core.UnlockSecureStoreAsync("Passcode2");
+            Show("passcode change, unlocked with the new one", Text(await core.GetObjectFromSecureStoreAsync("note")));
+            Show("settings read, user name", core.ApplicationSettings.UserName);
+            await core.UnregisterAsync();
+            Show("unregister, connections left on the server", server.ConnectionIds.Count);
+            core.Dispose();
         }
     }
 }
