@@ -40,7 +40,7 @@ namespace SAP.Logon.Core
             // ShouldMigrateToMultiUserMode still holds, so the caller must first unlock with a
             // device user id.
             CheckIfMultiUserMigrationNeeded();
-            var task = InternalGetDeviceUsersAsync();
+            var task = GetDevicesUsersAsync();
             return task.AsAsyncOperation();
         }
 
@@ -304,10 +304,10 @@ namespace SAP.Logon.Core
         private async Task InternalSetUserDisplayNameAsync(string deviceUserId, string displayName)
         {
             // return if not exists
-            IReadOnlyList<UserInfo> users = await InternalGetDeviceUsersAsync();
+            IReadOnlyList<UserInfo> users = await GetDevicesUsersAsync();
             // Works on deserialized copies of the entries; the change is written back only through
             // SaveDeviceUserAsync.
-            UserInfo user = users.FirstOrDefault((UserInfo info) =>
+            UserInfo user = users?.FirstOrDefault((UserInfo info) =>
             {
                 return string.Compare(info.UserId, deviceUserId, StringComparison.Ordinal) == 0;
             });

@@ -1109,7 +1109,7 @@ namespace SAP.Logon.Core
                         {
                             // Group 2 is the numeric status; for "HTTP/1.1 401 Unauthorized" it is
                             // "401", which is returned as 401.
-                            var matches = new Regex("(HTTP/[.[^ ]]*) ([0-9]*) (\\S.*)").Matches(output)[0].Groups;
+                            var matches = new Regex("(HTTP/[^ ]*) ([0-9]*) (\\S.*)").Matches(output)[0].Groups;
 
                             ret = Convert.ToInt32(matches[2].Value);
                             break;
