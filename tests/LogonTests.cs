@@ -5,6 +5,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Threading.Tasks;
 using SAP.Logon.Core;
+using SAP.Logon.Core.Settings;
 using SAP.SecureStore;
 using Stubs.Server;
 using Xunit;
@@ -21,16 +22,18 @@ namespace Tests
         private async Task<LogonCore2> InitAsync(bool multiUser = false) =>
             await LogonCore2.InitWithApplicationIdAsync(appId, multiUser);
 
-        private async Task<LogonCore2> RegisterAsync(bool multiUser = false, string communicator = null, RegistrationServer at = null)
+        private async Task<LogonCore2> RegisterAsync(bool multiUser = false, string communicator = null, RegistrationServer at = null,
+            ApiVersion version = ApiVersion.Latest, string farmId = null)
         {
             LogonCore2 core = await InitAsync(multiUser);
             RegistrationContext2 registration = core.LogonContext.RegistrationContext;
+            registration.FarmId = farmId;
             registration.ServerHost = "127.0.0.1";
             registration.ServerPort = (ushort)(at ?? server).Port;
             registration.BackendUserName = "user";
             registration.BackendPassword = "secret";
             registration.CommunicatorId = communicator ?? RegistrationContext2.CommunicatorIdRest;
-            registration.RegistrationServiceVersion = ApiVersion.Latest;
+            registration.RegistrationServiceVersion = version;
             await core.RegisterWithContextAsync(core.LogonContext);
             return core;
         }
@@ -55,6 +58,17 @@ namespace Tests
             Assert.Equal(server.ConnectionIds.Single(), core.ApplicationSettings.ApplicationConnectionId);
             Assert.Equal("user", core.ApplicationSettings.UserName);
             Assert.Contains("Logon", core.ApplicationSettings.FeatureVectorPolicies.Keys);
+        }
+
+        [Fact]
+        public async Task RegistrationRejectsABadHostAndWrongCredentials()
+        {
+            LogonCore2 core = await InitAsync();
+            core.LogonContext.RegistrationContext.ServerHost = "bad host";
+            Assert.Equal(LogonErrorCode.InvalidHost, Assert.Throws<LogonCoreException>(() => core.RegisterWithContextAsync(core.LogonContext)).Code);
+            server.SetPassword("user", "other");
+            await Assert.ThrowsAsync<LogonCoreException>(async () => await RegisterAsync());
+            Assert.Empty(server.ConnectionIds);
         }
 
         [Fact]
@@ -188,6 +202,72 @@ namespace Tests
             Assert.False(await DataVault.VaultExistsAsync("LogonCore_" + appId));
             core.Dispose();
             Assert.Throws<ObjectDisposedException>(() => core.LockSecureStore());
+        }
+
+        [Fact]
+        public async Task RegistrationFindsTheRelayServer()
+        {
+            using (var relay = new RegistrationServer(relay: true))
+            {
+                LogonCore2 core = await RegisterAsync(at: relay, farmId: "farm1");
+                Assert.Equal(relay.ConnectionIds.Single(), core.ApplicationSettings.ApplicationConnectionId);
+                Assert.Contains(RegistrationServer.RelayPrefix + "farm1/", core.ApplicationSettings.ApplicationUrl.AbsolutePath);
+            }
+            Assert.StartsWith("/farm1/", (await RegisterAsync(farmId: "farm1")).ApplicationSettings.ApplicationUrl.AbsolutePath);
+        }
+
+        [Fact]
+        public async Task LatestRegistrationServiceVersionComesFromTheProbe()
+        {
+            server.OnboardingVersion = "not a number";
+            Assert.Equal(ApiVersion.V4, (await RegisterAsync()).LogonContext.RegistrationContext.RegistrationServiceVersion);
+            server.OnboardingVersion = "3";
+            LogonCore2 core = await RegisterAsync();
+            Assert.Equal(ApiVersion.V3, core.LogonContext.RegistrationContext.RegistrationServiceVersion);
+            Assert.Contains("/v3/", core.ApplicationSettings.ApplicationUrl.AbsolutePath);
+            server.Versions.Remove("v4");
+            await Assert.ThrowsAsync<LogonCoreException>(async () => await RegisterAsync(version: ApiVersion.V4));
+        }
+
+        [Fact]
+        public async Task SettingsAreParsedFromXmlAndJson()
+        {
+            LogonCore2 core = await RegisterAsync();
+            RegistrationContext2 context = core.LogonContext.RegistrationContext;
+            Uri url = core.ApplicationSettings.ApplicationUrl;
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("user:secret")));
+                string xml = await http.GetStringAsync(url);
+                string json = await http.GetStringAsync(url + "?$format=json");
+                foreach (var (raw, format) in new[] { (xml, RawSettingsFormat.Xml), (json, RawSettingsFormat.Json) })
+                {
+                    ApplicationSettings2 settings = await ApplicationSettings2.ParseApplicationSettingsAsync(
+                        new ApplicationSettingsCreationSettings(raw, context) { Format = format });
+                    Assert.Equal(core.ApplicationSettings.ApplicationConnectionId, settings.ApplicationConnectionId);
+                    Assert.Equal("user", settings.UserName);
+                    Assert.Equal(new[] { "Logon", "Usage" }, settings.FeatureVectorPolicies.Keys.OrderBy(k => k));
+                    Assert.False(settings.PasswordPolicy.IsEnabled);
+                }
+                await Assert.ThrowsAsync<ApplicationSettingsException>(async () => await ApplicationSettings2.ParseApplicationSettingsAsync(
+                    new ApplicationSettingsCreationSettings("<feed xmlns=\"http://www.w3.org/2005/Atom\"/>", context)));
+            }
+        }
+
+        [Fact]
+        public void UrlBuildersPlaceResourcePathFarmAndVersion()
+        {
+            var context = new RegistrationContext2 { ServerHost = "host", ServerPort = 8080, ApplicationId = "app", FarmId = "f1" };
+            Assert.Equal("http://host:8080/f1/odata/applications/v2/app/Connections", Utilities.BuildSmpRegistrationUrl(context, "").AbsoluteUri);
+            Assert.Equal("http://host:8080/f1/odata/applications/v4/app", Utilities.BuildSmpRegistrationUrl(context, "", true, ApiVersion.V4).AbsoluteUri);
+            context.ResourcePath = "/MyApp/";
+            Assert.Equal("/MyApp/f1/", Utilities.GetResourcePath(context, ""));
+            Assert.Equal("f1/", Utilities.GetFormattedPathComponent("/f1"));
+            Assert.EndsWith("/Connections('abc')", Utilities.CreateApplicationUri(context, "abc", ApiVersion.V3).AbsoluteUri);
+            context.ResourcePath = "gw";
+            context.GatewayClient = "100";
+            context.IsHttps = true;
+            Assert.Equal("https://host:8080/gw/sap/bc/ping?sap-client=100", Utilities.BuildGatewayRegistrationUrl(context).AbsoluteUri);
         }
     }
 }

@@ -199,8 +199,8 @@ namespace SAP.Logon.Core
                 string.IsNullOrEmpty(registrationContext.ResourcePath))
             {
                 // Send a GET request to check if relay server is configured
-                formattedResourcePath = await CheckIfRelayAsync(tokenSource, registrationContext, formattedResourcePath,
-                    registrationUrl, client);
+                formattedResourcePath = await CheckResourcePathAsync(client, registrationContext, formattedResourcePath,
+                    registrationUrl, tokenSource);
 
                 // have the registration service path point to the traffic cop assigned relay for regular
                 // registration
@@ -296,8 +296,8 @@ namespace SAP.Logon.Core
                 string.IsNullOrEmpty(registrationContext.ResourcePath))
             {
                 // Send a GET request to check if relay server is configured
-                var relayPath = await CheckIfRelayAsync(tokenSource, registrationContext, formattedResourcePath,
-                    odataUrl, client);
+                var relayPath = await CheckResourcePathAsync(client, registrationContext, formattedResourcePath,
+                    odataUrl, tokenSource);
 
                 // have the registration service information be obtained from the traffic cop assigned relay, so that client can find out what
                 // registration service version supported by the server

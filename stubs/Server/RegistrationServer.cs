@@ -25,7 +25,6 @@ namespace Stubs.Server
         private static readonly XNamespace Atom = "http://www.w3.org/2005/Atom";
         private static readonly XNamespace D = "http://schemas.microsoft.com/ado/2007/08/dataservices";
         private static readonly XNamespace M = "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata";
-        private static readonly string[] Versions = { "v1", "v2", "v3", "v4", "latest" };
         private static readonly string[] DeviceProperties = { "DeviceType", "DeviceModel", "DeviceSubType", "DevicePhoneNumber", "DeviceIMSI" };
 
         private readonly TcpListener listener;
@@ -43,6 +42,11 @@ namespace Stubs.Server
             { "PasswordPolicyLockTimeout", 0 }, { "PasswordPolicyRetryLimit", 10 }, { "CollectClientUsageReports", true },
             { "EnableAppSpecificClientUsageKeys", false }, { "MaxConnectionWaitTimeForClientUsage", 30 }, { "FeatureVectorPolicyAllEnabled", true },
         });
+
+        // The registration service versions served, and the highest one the versions probe names;
+        // tests may change both to make the client step down.
+        public List<string> Versions { get; } = new List<string> { "v1", "v2", "v3", "v4", "latest" };
+        public string OnboardingVersion { get; set; } = "4";
 
         public List<string> FeatureVectorPolicyIds { get; } = new List<string> { "Logon", "Usage" };
 
@@ -150,7 +154,7 @@ namespace Stubs.Server
                 }
                 if (path.EndsWith("sap/bc/ping")) return new Response(200, "ping ok for " + (user ?? "anonymous"));
                 if (path.EndsWith("mobileservices/management/versions"))
-                    return Json(200, new { services = new { onboarding = Versions[Versions.Length - 2].Substring(1) } });
+                    return Json(200, new { services = new { onboarding = OnboardingVersion } });
                 if (path.EndsWith("clientusage")) return method == "POST" ? Upload(body) : new Response(405);
                 int index = path.IndexOf("odata/applications/");
                 var parts = index < 0 ? new string[0] : path.Substring(index + "odata/applications/".Length).Split('/', 3);
