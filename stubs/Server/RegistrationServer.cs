@@ -43,8 +43,8 @@ namespace Stubs.Server
             { "EnableAppSpecificClientUsageKeys", false }, { "MaxConnectionWaitTimeForClientUsage", 30 }, { "FeatureVectorPolicyAllEnabled", true },
         });
 
-        // The registration service versions served, and the highest one the versions probe names;
-        // tests may change both to make the client step down.
+        // The registration service versions served, and the one the versions probe names; tests
+        // change them to choose the version the client asks for, or to refuse one.
         public List<string> Versions { get; } = new List<string> { "v1", "v2", "v3", "v4", "latest" };
         public string OnboardingVersion { get; set; } = "4";
 
