@@ -91,6 +91,8 @@ namespace Tests
             await later.UnlockSecureStoreAsync("Passcode1");
             Assert.True(later.State.IsRegistered);
             Assert.Equal(server.ConnectionIds.Single(), later.ApplicationSettings.ApplicationConnectionId);
+            Assert.Equal(new[] { "Logon", "Usage" }, later.ApplicationSettings.FeatureVectorPolicies.Keys.OrderBy(k => k));
+            Assert.Contains("/v4/", later.ApplicationSettings.ApplicationUrl.AbsoluteUri);
         }
 
         [Fact]

@@ -746,9 +746,10 @@ namespace SAP.Logon.Core.Settings
             try
             {
                 var storedServiceVersion = await vault.GetStringAsync(KeyRegistrationServiceVersion);
-                // If the text does not parse, Enum.TryParse sets serviceVersion to the enum's zero
-                // value rather than keeping V1; its return value is not checked.
-                Enum.TryParse(storedServiceVersion, out serviceVersion);
+                // StoreAsync writes the lowercase fragment ("v4", "latest"), so case is ignored. If the
+                // text does not parse, Enum.TryParse sets serviceVersion to the enum's zero value
+                // rather than keeping V1; its return value is not checked.
+                Enum.TryParse(storedServiceVersion, true, out serviceVersion);
             }
             catch (Exception)
             {
