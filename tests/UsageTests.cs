@@ -68,6 +68,10 @@ namespace Tests
             await tracker.StopTimerAsync(timer, new UsageInfoData(), "timer");
             var record = (await RecordsAsync()).Single(r => r.GetProperty("key").GetString() == "download");
             Assert.Equal("timer", record.GetProperty("type").GetString());
+            // A start given in another offset is the same instant: about a second, not hours.
+            await tracker.StopTimerAsync(new UsageTimer("upload", DateTimeOffset.Now.AddSeconds(-1).ToOffset(TimeSpan.FromHours(5))), new UsageInfoData(), "timer");
+            var info = (await RecordsAsync()).Single(r => r.GetProperty("key").GetString() == "upload").GetProperty("info");
+            Assert.InRange(double.Parse(info.GetProperty("duration").GetString(), System.Globalization.CultureInfo.InvariantCulture), 900, 60000);
         }
 
         [Fact]
@@ -97,8 +101,11 @@ namespace Tests
         {
             var tracker = await InitAsync("clientusage");
             await tracker.LogAsync("sent", null, "event");
+            // A second stored report, as init starts when the app's version changes.
+            await UsageFileWriter.CreateNewReportAsync();
+            await tracker.LogAsync("sent later", null, "event");
             await Usage.Instance.UploadReportAsync();
-            Assert.True(server.UploadedRecords >= 1);
+            Assert.True(server.UploadedRecords >= 2);
             Assert.Empty(await RecordsAsync());
         }
 

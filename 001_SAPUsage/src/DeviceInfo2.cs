@@ -85,8 +85,8 @@ namespace SAP.Usage
                 systemInfo = await GetSystemVersionInfoFromWebViewAsync();
             }
 
-            // Any fragment containing "Windows NT" counts as desktop and any containing "8.1"
-            // counts as phone; others, e.g. "Windows Phone 10", are returned unchanged.
+            // Any fragment containing "Windows NT" counts as desktop and any containing "Windows
+            // Phone" or "8.1" counts as phone; others are returned unchanged.
             if (string.IsNullOrEmpty(systemInfo))
             {
                 return Unknown;
@@ -95,7 +95,7 @@ namespace SAP.Usage
             {
                 return "Microsoft Windows NT";
             }
-            else if (systemInfo.Contains(new Version(8, 1).ToString()))
+            else if (systemInfo.Contains("Windows Phone") || systemInfo.Contains(new Version(8, 1).ToString()))
             {
                 return "Microsoft Windows Phone";
             }
@@ -236,7 +236,7 @@ namespace SAP.Usage
 
         public sealed override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(this.Application, this.AppVersion, this.Model, this.Platform, this.SystemVersion);
         }
 
 

@@ -224,7 +224,7 @@ namespace SAP.Usage
         {
             // The flag pairs act as follows: (true,false) returns every record; (false,false)
             // returns only records older than the threshold; (false,true) removes old records from
-            // each stored report and rewrites it; (true,true) deletes a report entry.
+            // each stored report and rewrites it; (true,true) deletes every report entry.
             List<Report> result = new List<Report>();
 
             if (dataVault != null)
@@ -236,14 +236,14 @@ namespace SAP.Usage
 
                 foreach (string key in dataNames)
                 {
-                    // Deletes only the first report entry in the list and returns an empty list at
-                    // once, clearing CurrentReport's records in memory.
+                    // Deletes every report entry and returns an empty list, clearing
+                    // CurrentReport's records in memory.
                     if (delete && allRecords)
                     {
                         await dataVault.DeleteValueAsync(key);
                         CurrentReport.Records = new List<Record>();
                         Utilities.LogInfo("All records have been deleted.");
-                        return result;
+                        continue;
                     }
 
                     buffer = await dataVault.GetValueAsync(key);
@@ -258,10 +258,10 @@ namespace SAP.Usage
                     foreach (Record record in fromJson.Records)
                     {
                         DateTime recordTimeStamp = DateTime.ParseExact(record.Timestamp, UsageTracker.TimestampFormat, cultureInfo);
-                        // Age is the tick difference between DateTime.Now and the parsed stamp
-                        // after ToUniversalTime; for example, a record stamped ten days back gives
-                        // about 10, which exceeds the default 7.
-                        double totalDays = new TimeSpan(DateTime.Now.Ticks - recordTimeStamp.ToUniversalTime().Ticks).TotalDays;
+                        // Age is the tick difference between DateTime.Now and the parsed stamp, both
+                        // local time; for example, a record stamped ten days back gives about 10,
+                        // which exceeds the default 7.
+                        double totalDays = new TimeSpan(DateTime.Now.Ticks - recordTimeStamp.Ticks).TotalDays;
 
                         if (!delete)
                         {

@@ -43,8 +43,8 @@ namespace SAP.Usage
         public UsageTimer([In] String keyName, [In] DateTimeOffset startTime)
         {
             Key = keyName;
-            // Takes the given time as the start instead of the current time.
-            Start = startTime.Ticks;
+            // Takes the given time, as local time, as the start instead of the current time.
+            Start = startTime.LocalDateTime.Ticks;
         }
 
 
