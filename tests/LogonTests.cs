@@ -78,6 +78,8 @@ namespace Tests
             Assert.True(core.State.IsRegistered);
             Assert.Empty(server.ConnectionIds);
             Assert.EndsWith("sap/bc/ping", core.LogonContext.RegistrationContext.ApplicationEndpointUrl);
+            server.SetPassword("user", "other");
+            await Assert.ThrowsAsync<LogonCoreException>(async () => await RegisterAsync(communicator: RegistrationContext2.CommunicatorIdGatewayOnly));
         }
 
         [Fact]
@@ -211,9 +213,11 @@ namespace Tests
         {
             using (var relay = new RegistrationServer(relay: true))
             {
+                relay.OnboardingVersion = "3";
                 LogonCore2 core = await RegisterAsync(at: relay, farmId: "farm1");
                 Assert.Equal(relay.ConnectionIds.Single(), core.ApplicationSettings.ApplicationConnectionId);
                 Assert.Contains(RegistrationServer.RelayPrefix + "farm1/", core.ApplicationSettings.ApplicationUrl.AbsolutePath);
+                Assert.Contains("/v3/", core.ApplicationSettings.ApplicationUrl.AbsolutePath);
             }
             Assert.StartsWith("/farm1/", (await RegisterAsync(farmId: "farm1")).ApplicationSettings.ApplicationUrl.AbsolutePath);
         }

@@ -108,7 +108,8 @@ namespace SAP.Logon.Core
         /// <summary>
         /// Does nothing when no vault exists under storeId. Otherwise it turns on multi-user mode
         /// and then either opens the index vault, or, when GetVaultUids returns nothing, opens the
-        /// plain vault, writes a "Main User" record and falls back to single-user mode.
+        /// plain vault and the index vault, writes a "Main User" record to the index vault and
+        /// falls back to single-user mode.
         /// </summary>
         private async Task GetMultiUserDataStoreWithApplicationIdAsync(string storeId)
         {
@@ -122,6 +123,7 @@ namespace SAP.Logon.Core
                 if (DataVault.GetVaultUids(storeId).Count() == 0)
                 {
                     dataVault = await DataVault.Create(storeId);
+                    multiUserDataVault = await DataVault.Create(storeId + "." + "LogonCore2.0");
                     // CreateUserId returns a new GUID here, and not null, because MultiUserMode
                     // was set to true just above.
                     await SaveDeviceUserAsync(new UserInfo { UserId = CreateUserId(), DisplayName = "Main User", TimeRegistered = DateTime.Now });

@@ -191,12 +191,12 @@ namespace SAP.Logon.Core
                 {
                     try
                     {
-                        // Gateway failures are ignored, and the REST fallback depends only on
-                        // State.IsGatewayConnectionUsed.
+                        // Gateway failures are ignored when REST may follow, and the REST fallback
+                        // depends only on State.IsGatewayConnectionUsed.
                         await TryToConnectGatewayServerAsync(context, domain);
                     }
                     //let it be
-                    catch (Exception)
+                    catch (Exception) when (communicatorId != RegistrationContext2.CommunicatorIdGatewayOnly)
                     {
                     }
                 }

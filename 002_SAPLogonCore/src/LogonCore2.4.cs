@@ -283,7 +283,7 @@ namespace SAP.Logon.Core
             // The formatted path is used only by the relay check below; the versions URL itself is
             // built from the raw fields, with a null resource path or farm id treated as empty.
             string formattedResourcePath = Utilities.GetFormattedPathComponent(registrationContext.ResourcePath);
-            string versionsPath = "/mobileservices/management/versions";
+            string versionsPath = "mobileservices/management/versions";
             Uri odataUrl = new UriBuilder(
                     registrationContext.IsHttps ? Uri.UriSchemeHttps : Uri.UriSchemeHttp,
                     registrationContext.ServerHost,

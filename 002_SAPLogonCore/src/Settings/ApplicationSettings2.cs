@@ -2853,12 +2853,12 @@ namespace SAP.Logon.Core.Settings
                 switch (this.Type)
                 {
                     // Booleans are written lowercase because bool.ToString gives True or False;
-                    // other values use their own ToString.
+                    // other values are written in the invariant culture that ParseValue reads.
                     case MetaValueType.Boolean:
                         return (bool) this.Value == false ? "false" : "true";
                 }
 
-                return this.Value.ToString();
+                return Convert.ToString(this.Value, CultureInfo.InvariantCulture);
             }
         }
 

@@ -29,11 +29,11 @@ namespace SAP.Logon.Core.Settings
             if (propUpload != null && propUpload.Value != null)
             {
                 object value = propUpload.Value;
-                if (value is int)
+                if (value is int && (int)value >= 0)
                 {
                     // A boxed int must be unboxed as int first, because unboxing it straight to
-                    // uint throws InvalidCastException. Other types, such as long or double, fall
-                    // through and leave the time null.
+                    // uint throws InvalidCastException. A negative int, like "-5" below, and other
+                    // types, such as long or double, fall through and leave the time null.
                     uploadTime = (uint)(int)value;
                 }
                 else if (value is string)

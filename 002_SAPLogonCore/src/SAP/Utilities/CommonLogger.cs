@@ -52,7 +52,7 @@ namespace SAP.Utilities
             // Asks the facade singleton for the client logger registered under loggerId and wraps
             // it in a new CommonLogger. Two calls with the same id give two wrappers around
             // whatever the facade returns.
-            return new CommonLogger { innerLogger = SupportabilityFacade.Instance.GetClientLogger(loggerId) };
+            return new CommonLogger { innerLogger = SupportabilityFacade.Instance.GetClientLogger(loggerId), loggerId = loggerId };
         }
         /// <summary>
         /// Logs a message through the targeted SupportabilityFacade.ClientLogManager. 
