@@ -125,9 +125,9 @@ namespace SAP.Usage
             // but still run the session resumption below.
             if (dataVault == null)
             {
-                bool value = await DataVault.VaultExistsAsync(VaultName);
+                bool vaultExists = await DataVault.VaultExistsAsync(VaultName);
 
-                if (!value)
+                if (!vaultExists)
                 {
                     // Only a vault that already exists is unlocked here; a newly created one is
                     // used as returned.
@@ -190,9 +190,9 @@ namespace SAP.Usage
             {
                 // If the vault has been deleted, for example by DeleteVaultAsync, a new one is
                 // created and the whole current report is written into it.
-                bool value = await DataVault.VaultExistsAsync(VaultName);
+                bool vaultExists = await DataVault.VaultExistsAsync(VaultName);
 
-                if (value)
+                if (vaultExists)
                 {
                     if (dataVault.IsLocked)
                     {
@@ -247,15 +247,15 @@ namespace SAP.Usage
                     }
 
                     buffer = await dataVault.GetValueAsync(key);
-                    Report fromJson = (Report)deserializer.ReadObject(buffer.AsStream());
+                    Report storedReport = (Report)deserializer.ReadObject(buffer.AsStream());
                     // The returned copy keeps the key, type and device information, but its
                     // records are filled only by the filter below.
-                    Report resultReport = new Report(fromJson.Key);
+                    Report resultReport = new Report(storedReport.Key);
                     resultReport.Records = new List<Record>();
-                    resultReport.type = fromJson.type;
-                    resultReport.DeviceInformation = fromJson.DeviceInformation;
+                    resultReport.type = storedReport.type;
+                    resultReport.DeviceInformation = storedReport.DeviceInformation;
                     IList<Record> recordsToBeDeleted = new List<Record>();
-                    foreach (Record record in fromJson.Records)
+                    foreach (Record record in storedReport.Records)
                     {
                         DateTime recordTimeStamp = DateTime.ParseExact(record.Timestamp, UsageTracker.TimestampFormat, cultureInfo);
                         // Age is the tick difference between DateTime.Now and the parsed stamp, both
@@ -280,9 +280,9 @@ namespace SAP.Usage
                     {
                         foreach (Record record in recordsToBeDeleted)
                         {
-                            fromJson.Records.Remove(record);
+                            storedReport.Records.Remove(record);
                         }
-                        await WriteReportAsync(fromJson);
+                        await WriteReportAsync(storedReport);
 
                         Utilities.LogInfo("Old records have been deleted.");
                     }
@@ -343,8 +343,7 @@ namespace SAP.Usage
         /// <returns></returns>
         internal static async Task<bool> IsFileWriterExsistsAsync()
         {
-            bool isVaultExsisting = await DataVault.VaultExistsAsync(VaultName);
-            return isVaultExsisting;
+            return await DataVault.VaultExistsAsync(VaultName);
         }
 
         /// <summary>

@@ -658,9 +658,9 @@ namespace SAP.Usage
                 string reportId = "";
                 // A key such as "report_42" gives reportID "42"; a key without the prefix gives an
                 // empty reportID.
-                if (report.Key.StartsWith("report_"))
+                if (report.Key.StartsWith(UsageFileWriter.ReportPrefix))
                 {
-                    reportId = report.Key.Substring("report_".Length) ;
+                    reportId = report.Key.Substring(UsageFileWriter.ReportPrefix.Length) ;
                 }
                 // Overall part
                 JsonObject reportJsonObj = new JsonObject
@@ -743,8 +743,7 @@ namespace SAP.Usage
                     }
                     else
                     {
-                        var res = await UploadData(allRecords);
-                        isSuccessfulUploaded = res;
+                        isSuccessfulUploaded = await UploadData(allRecords);
                     }
                     if(isSuccessfulUploaded)
                     {
