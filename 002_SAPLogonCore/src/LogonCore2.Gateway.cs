@@ -97,7 +97,7 @@ namespace SAP.Logon.Core
                 // Registration counts only when the status is a success and the request path ends
                 // in sap/bc/ping. Any other response returns without error and leaves
                 // State.IsRegistered unchanged.
-                if (response.IsSuccessStatusCode && response.RequestMessage.RequestUri.AbsolutePath.EndsWith("sap/bc/ping") == true)
+                if (response.IsSuccessStatusCode && response.RequestMessage.RequestUri.AbsolutePath.EndsWith(RegistrationContext2.DefaultPingPath) == true)
                 {
                     CheckSamlChallange(client, response);
 

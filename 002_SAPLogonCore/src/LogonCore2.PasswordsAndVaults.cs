@@ -74,7 +74,7 @@ namespace SAP.Logon.Core
                     Uri appPingUri;
                     if (this.ApplicationSettings.ApplicationUrl == null)
                     {
-                        appPingUri = new Uri(this.ApplicationSettings.ApplicationEndpointUrl.AbsoluteUri + "sap/bc/ping");
+                        appPingUri = new Uri(this.ApplicationSettings.ApplicationEndpointUrl.AbsoluteUri + RegistrationContext2.DefaultPingPath);
                     }
                     else
                     {

@@ -249,7 +249,7 @@ namespace SAP.Logon.Core
                 var canUseLowerVersion = true;
                 // Versions below 2 have no lower version, so the last response is returned
                 // unchanged.
-                if ((int) registrationServiceVersionCurrent >= 2)
+                if (registrationServiceVersionCurrent >= ApiVersion.V2)
                 {
                     registrationServiceVersionCurrent = registrationServiceVersionCurrent - 1;
                 }

@@ -12,9 +12,9 @@ internal sealed class StringHasher
             num = 0x811c9dc5;
             for (int i = 0; i < s.Length; i++)
             {
-                num = (((char)s[i]) ^ num) * 0x1000193;
+                num = (s[i] ^ num) * 0x1000193;
             }
         }
-        return (uint)num;
+        return num;
     }
 }

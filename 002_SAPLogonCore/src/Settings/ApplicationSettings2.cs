@@ -46,8 +46,7 @@ namespace SAP.Logon.Core.Settings
     public sealed partial class ApplicationSettings2 : IReadOnlyDictionary<string, IReadOnlyProperty>, IApplicationSettingsClass
     {
         /// <summary>
-        /// Name of the entity set whose entity type describes the settings payload; the parsing
-        /// code below looks up the same name as a literal.
+        /// Name of the entity set whose entity type describes the settings payload.
         /// </summary>
         private const string SettingsEntitySetName = "Connections";
 
@@ -267,7 +266,7 @@ namespace SAP.Logon.Core.Settings
 
             // The indexer throws KeyNotFoundException when the metadata has no Connections entity
             // set; its entity type drives both payload parsers.
-            EntityType connectionsEntityType = applicationSettings.SettingsMetadata.EntitySets["Connections"].Type;
+            EntityType connectionsEntityType = applicationSettings.SettingsMetadata.EntitySets[SettingsEntitySetName].Type;
 
             // Only RawSettingsFormat.Xml selects the Atom parser; any other format value is
             // treated as JSON.
@@ -488,7 +487,7 @@ namespace SAP.Logon.Core.Settings
             // port is dropped.
             var backendUrl = new UriBuilder(
                 registrationContext.IsHttps ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, registrationContext.ServerHost,
-                (int) registrationContext.ServerPort).Uri;
+                registrationContext.ServerPort).Uri;
             // The two properties mirror MetadataXmlForGateway, both read-only and non-nullable, so
             // the generated payload parses against that metadata; the endpoint is computed with
             // the second argument true, unlike the override in SetApplicationEndpointUrl.
@@ -953,7 +952,7 @@ namespace SAP.Logon.Core.Settings
                 this.SettingsFormat = contentType == "application/atom+xml" || contentType == "application/xml" ? RawSettingsFormat.Xml : RawSettingsFormat.Json;
 
                 // The existing metadata is reused; it is not downloaded again.
-                EntityType connectionsEntityType = this.SettingsMetadata.EntitySets["Connections"].Type;
+                EntityType connectionsEntityType = this.SettingsMetadata.EntitySets[SettingsEntitySetName].Type;
 
                 Entry parsedObject = this.SettingsFormat == RawSettingsFormat.Xml
                                          ? PayloadParser.ParseXmlEntityPayload(
@@ -1044,7 +1043,7 @@ namespace SAP.Logon.Core.Settings
         internal async Task InternalUpdateSettingsAsync(IReadOnlyDictionary<string, IProperty> settingsToUpdate)
         {
             // The entity type's qualified name goes into the category term of the XML payload.
-            EntityType connectionsEntityType = this.SettingsMetadata.EntitySets["Connections"].Type;
+            EntityType connectionsEntityType = this.SettingsMetadata.EntitySets[SettingsEntitySetName].Type;
 
             // Only properties that were changed and are writable are sent; GetWritableSettings
             // returns clean copies, so just the values set afterwards qualify.

@@ -24,7 +24,7 @@ namespace SAP.Logon.Core.Settings
             IProperty propUpload;
             // An absent key leaves propUpload null, which the check below treats like a stored
             // null, so uploadTime stays null.
-            settings.TryGetValue("MaxConnectionWaitTimeForClientUsage", out propUpload);
+            settings.TryGetValue(ApplicationSettings2.Usage3GUploadTimeKey, out propUpload);
             uint? uploadTime = null;
             if (propUpload != null && propUpload.Value != null)
             {
@@ -40,7 +40,7 @@ namespace SAP.Logon.Core.Settings
                 {
                     // NumberStyles.Integer allows surrounding spaces and a sign, so " 45 " yields
                     // 45. Inputs such as "abc", "4.5" or "-5" fail and leave uploadTime null.
-                    uint result = 0xFFFFFFFF;
+                    uint result = uint.MaxValue;
                     if (uint.TryParse((string)value, NumberStyles.Integer, CultureInfo.InvariantCulture, out result))
                     {
                         uploadTime = result;
@@ -49,14 +49,14 @@ namespace SAP.Logon.Core.Settings
             }
 
             IProperty propCollectUsageReports;
-            settings.TryGetValue("CollectClientUsageReports", out propCollectUsageReports);
+            settings.TryGetValue(ApplicationSettings2.CollectClientUsageReports, out propCollectUsageReports);
             // There is no type test before the cast. A boxed bool or a null value works, but a
             // present key holding, say, the string "true" throws InvalidCastException. The same
             // rule applies to the next flag.
             bool? shouldCollectUsageReports = (propCollectUsageReports != null) ? (bool?)propCollectUsageReports.Value : null;
 
             IProperty propEnableAppSpecificUsageSettings;
-            settings.TryGetValue("EnableAppSpecificClientUsageKeys", out propEnableAppSpecificUsageSettings);
+            settings.TryGetValue(ApplicationSettings2.EnableAppSpecificClientUsageKeys, out propEnableAppSpecificUsageSettings);
             bool? isAppSpecificClientUsageKeysEnabled = (propEnableAppSpecificUsageSettings != null) ? (bool?)propEnableAppSpecificUsageSettings.Value : null;
 
             this.Usage3GUploadTime = uploadTime;

@@ -176,7 +176,7 @@ namespace SAP.Utilities
             {
                 LoggerId = this.loggerId,
                 // Logon Core has no allocated CorrelationId Group
-                CorrelationId = ((ClientLogManager)(object)SupportabilityFacade.Instance.ClientLogManager).SmpCorrelationId,
+                CorrelationId = ((ClientLogManager)SupportabilityFacade.Instance.ClientLogManager).SmpCorrelationId,
                 SourceName = " " + "Function: " + memberName + " " + "Line: " + (sourceLineNumber == 0 ? "n/a" : sourceLineNumber.ToString()) + "File: " + sourceFilePath
             };
             // Unlike the public Log overloads, this path always sends a full entry, so location
