@@ -186,16 +186,15 @@ namespace SAP.Logon.Core
             this.multiUserDataVault = await DataVault.CreateVaultAsync(this.storeId, null);
             await this.multiUserDataVault.SetStringAsync(LogonCore2.keyMultiUser, "value");
 
-            UserInfo dvai2 = new UserInfo();
-            dvai2.UserId = deviceUserId;
+            UserInfo deviceUser = new UserInfo();
+            deviceUser.UserId = deviceUserId;
             // New users start with a localized default name, which
             // ChangeDeviceUserDisplayNameAsync can change later.
-            dvai2.DisplayName = Utilities.Localize("User");
+            deviceUser.DisplayName = Utilities.Localize("User");
             // Records whether the migration ran without a passcode.
-            dvai2.UsingDefaultPasscode = passcode == null;
-            UserInfo dvai3 = dvai2;
+            deviceUser.UsingDefaultPasscode = passcode == null;
 
-            await this.SaveDeviceUserAsync(dvai3);
+            await this.SaveDeviceUserAsync(deviceUser);
             // Copies the application URI into a per-user key. For user id "abc", the key is
             // keyApplicationUri followed by "abc".
             string value = this.ReadFromLocalSettings(LogonCore2.keyApplicationUri);

@@ -499,24 +499,18 @@ namespace SAP.Logon.Core
                     // With a current proxy the AuthenticationError is built from the proxy's
                     // status code and the message says "proxy"; otherwise the response status code
                     // is used.
-                    RequestMessageProxy request2 = client.CurrentProxy;
-                    if (request2 == null)
+                    RequestMessageProxy proxy = client.CurrentProxy;
+                    if (proxy == null)
                     {
-                        AuthenticationError ae;
-                        ae = new AuthenticationError(response.StatusCode);
-                        {
-                            throw new LogonCoreException(LogonErrorCode.ErrorDuringRegistration,
-                                    string.Format("Remote service says '{0}' for '{1}'", serviceError.Message, response.RequestMessage.RequestUri), serviceError, ae);
-                        }
+                        AuthenticationError ae = new AuthenticationError(response.StatusCode);
+                        throw new LogonCoreException(LogonErrorCode.ErrorDuringRegistration,
+                                string.Format("Remote service says '{0}' for '{1}'", serviceError.Message, response.RequestMessage.RequestUri), serviceError, ae);
                     }
                     else
                     {
-                        AuthenticationError ae;
-                        ae = new AuthenticationError((HttpStatusCode)request2.StatusCode);
-                        {
-                            throw new LogonCoreException(LogonErrorCode.ErrorDuringRegistration,
-                                    string.Format("Remote proxy says '{0}' for '{1}'", serviceError.Message, response.RequestMessage.RequestUri), serviceError, ae);
-                        }
+                        AuthenticationError ae = new AuthenticationError((HttpStatusCode)proxy.StatusCode);
+                        throw new LogonCoreException(LogonErrorCode.ErrorDuringRegistration,
+                                string.Format("Remote proxy says '{0}' for '{1}'", serviceError.Message, response.RequestMessage.RequestUri), serviceError, ae);
                     }
                 }
                 catch (Exception proxyError) when (!(proxyError is LogonCoreException))
