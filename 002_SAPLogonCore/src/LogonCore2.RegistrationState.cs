@@ -195,7 +195,7 @@ namespace SAP.Logon.Core
 
         #endregion
 
-        private async Task InternalDestroyRegistrationAsync(LogonContextData context, string deviceUserId = default(string))
+        private async Task InternalDestroyRegistrationAsync(LogonContextData context, string deviceUserId = null)
         {
             // Destroying an unregistered state does nothing, and no event is raised.
             if (!this.State.IsRegistered)
