@@ -109,11 +109,11 @@ namespace SAP.Logon.Core
                 // stop the deletion of the rest.
                 try
                 {
-                    DataVault oldDataVault2 = await DataVault.GetVaultAsync(dataVaultId);
-                    if (oldDataVault2 != null)
+                    DataVault oldUserDataVault = await DataVault.GetVaultAsync(dataVaultId);
+                    if (oldUserDataVault != null)
                     {
                         // The open handle is disposed before the vault is deleted.
-                        oldDataVault2.Dispose();
+                        oldUserDataVault.Dispose();
                     }
                     await DataVault.DeleteVaultAsync(dataVaultId);
                 }
